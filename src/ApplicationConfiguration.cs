@@ -7,6 +7,5 @@ internal static class ApplicationConfiguration
     {
         global::System.Windows.Forms.Application.EnableVisualStyles();
         global::System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        global::System.Windows.Forms.Application.SetHighDpiMode(global::System.Windows.Forms.HighDpiMode.PerMonitorV2);
     }
 }

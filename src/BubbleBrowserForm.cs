@@ -1214,7 +1214,7 @@ internal sealed class BubbleBrowserForm : Form
     // ---------- 工具 ----------
     void PickFolder()
     {
-        using var dlg = new FolderBrowserDialog { Description = "打开项目文件夹", UseDescriptionForTitle = true };
+        using var dlg = new FolderBrowserDialog { Description = "打开项目文件夹" };
         if (dlg.ShowDialog(this) == DialogResult.OK) AddFolderTab(dlg.SelectedPath);
     }
 

@@ -537,10 +537,9 @@ internal sealed class ComposeForm : Form
   {
     if (e.Button == MouseButtons.Left)
     {
-      ReleaseCapture();
       // Releasing mouse capture and then sending a non-client left-button-down on the caption lets
       // Windows drag this borderless window.
-      SendMessage(Handle, 0xA1, 2, 0);
+      BubbleChrome.Drag(this);
     }
   }
 }

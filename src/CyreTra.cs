@@ -263,9 +263,9 @@ internal static class FastChatClient
 
   static HttpClient Create()
   {
-    var h = new HttpClient(new SocketsHttpHandler
+    var h = new HttpClient(new HttpClientHandler
     {
-      AutomaticDecompression = System.Net.DecompressionMethods.All,
+      AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
       AllowAutoRedirect = true,
     });
     // There is no overall timeout because a streamed answer can run for any length of time; only
@@ -306,7 +306,7 @@ internal static class FastChatClient
       throw new InvalidOperationException("通道暂时不可用（" + (int)resp.StatusCode + "）" + TrimErr(err));
     }
 
-    await using var stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+    using var stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
     using var reader = new StreamReader(stream, Encoding.UTF8);
     var buf = new StringBuilder();
     // A blank line ends one SSE event, and lines are buffered until then. Cancellation seen

@@ -163,7 +163,7 @@ internal sealed partial class DeskPetHost : IDisposable
                 if (type == "drag")
                 {
                     // webview 上按住拖动：把拖动交给系统（WM_NCLBUTTONDOWN/HTCAPTION）
-                    try { ReleaseCapture(); SendMessage(Handle, 0xA1, 2, nint.Zero); } catch { }
+                    try { ReleaseCapture(); SendMessage(Handle, 0xA1, 2, IntPtr.Zero); } catch { }
                     return;
                 }
                 if (type == "mode")
@@ -394,8 +394,8 @@ internal sealed partial class DeskPetHost : IDisposable
             // A literal "</script>" inside the inlined code would close the script element early.
             // Writing it as "<\/script>" keeps the same JavaScript string but leaves the tag
             // unbroken.
-            var mathJs = TryLoadPetJs("popo-math.js").Replace("</script>", "<\\/script>", StringComparison.OrdinalIgnoreCase);
-            var renderJs = TryLoadPetJs("popo-sidechat-render.js").Replace("</script>", "<\\/script>", StringComparison.OrdinalIgnoreCase);
+            var mathJs = System.Text.RegularExpressions.Regex.Replace(TryLoadPetJs("popo-math.js"), "</script>", "<\\/script>", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            var renderJs = System.Text.RegularExpressions.Regex.Replace(TryLoadPetJs("popo-sidechat-render.js"), "</script>", "<\\/script>", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             // If both scripts loaded as empty, no script tags are added at all.
             if (!string.IsNullOrEmpty(mathJs) || !string.IsNullOrEmpty(renderJs))
             {

@@ -11,7 +11,6 @@ using FlaUI.Core.AutomationElements;
 using FlaUI.UIA3;
 using MsWebView = Microsoft.Web.WebView2.WinForms.WebView2;
 using WVW = Microsoft.Web.WebView2.Core;
-using Res = CyreTra.Properties.Resources;
 using SysDebug = System.Diagnostics.Debug;
 using SysDrawingColor = System.Drawing.Color;
 using SysSize = System.Drawing.Size;

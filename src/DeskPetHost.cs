@@ -114,7 +114,7 @@ internal sealed partial class DeskPetHost : IDisposable
             EnsureForm();
             // When no live pet window exists, chat opens in a centered ChatPopup that is created
             // once and then reused.
-            if (_pet is { IsDisposed: false }) _pet.OpenChat(seedText, autoSend);
+            if (_pet is { IsDisposed: false }) _pet.OpenChatWithSeed(seedText, autoSend);
             else { _chat ??= new ChatPopup(_apiRoot, _cookie); _chat.QuietAvatar = true; _chat.OpenCenter(seedText, autoSend); }
         }
         // This is set before marshalling, so the flag is already true while Open is still queued.
