@@ -163,7 +163,7 @@ internal sealed partial class DeskPetHost : IDisposable
                 if (type == "drag")
                 {
                     // webview 上按住拖动：把拖动交给系统（WM_NCLBUTTONDOWN/HTCAPTION）
-                    try { ReleaseCapture(); SendMessage(Handle, 0xA1, 2, IntPtr.Zero); } catch { }
+                    try { ReleaseCapture(); SendMessage(Handle, 0xA1, (IntPtr)2, IntPtr.Zero); } catch { }
                     return;
                 }
                 if (type == "mode")

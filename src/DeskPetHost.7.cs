@@ -1,4 +1,5 @@
 using System.Drawing.Drawing2D;
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
@@ -19,7 +20,7 @@ internal sealed partial class DeskPetHost : IDisposable
         public bool QuietAvatar { get; set; }
 
         /// <summary>发送一条提问：页面就绪时直接发，否则存起来等 InitWebAsync 补发。</summary>
-        public void QueuePrompt(string text)
+        public void QueuePrompt(string? text)
         {
             if (!_ready)
             {
@@ -31,7 +32,7 @@ internal sealed partial class DeskPetHost : IDisposable
         }
 
         /// <summary>只把文字放进输入框，不发送。</summary>
-        public void SeedInput(string text)
+        public void SeedInput(string? text)
         {
             if (!_ready)
             {
@@ -195,8 +196,9 @@ internal sealed partial class DeskPetHost : IDisposable
             catch { }
             try
             {
-                float scale = 1f;
-                try { if (DeviceDpi > 0) scale = Math.Max(1f, DeviceDpi / 96f); } catch { }
+                // ApplyLogicalSize makes the popup 400 logical pixels wide, so the width gives the
+                // DPI scale (DeviceDpi itself is missing on Mono and would fail this whole method).
+                float scale = Math.Max(1f, ClientSize.Width / 400f);
                 int w = Math.Max(1, Width), h = Math.Max(1, Height);
                 int d = Math.Min((int)Math.Round(40f * scale), Math.Min(w, h));
                 using var path = new GraphicsPath();

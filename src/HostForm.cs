@@ -15,7 +15,7 @@ internal sealed class HostForm : Form
         Font = new Font("Segoe UI", 10f);
 
         var flow = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, Padding = new Padding(18), WrapContents = false };
-        flow.Controls.Add(new Label { Text = "🫧 泡泡AI", AutoSize = true, Font = new Font("Segoe UI", 14f, FontStyle.Bold), ForeColor = Color.FromArgb(12, 74, 110) });
+        flow.Controls.Add(new Label { Text = "泡泡AI", AutoSize = true, Font = new Font("Segoe UI", 14f, FontStyle.Bold), ForeColor = Color.FromArgb(12, 74, 110) });
         flow.Controls.Add(new Label { Text = "服务器：" + BubbleSession.ServerUrl, AutoSize = true, ForeColor = Color.FromArgb(100, 116, 139) });
         flow.Controls.Add(new Label { Text = string.IsNullOrWhiteSpace(BubbleSession.Cookie) ? "未登录" : "已登录", AutoSize = true, ForeColor = Color.FromArgb(100, 116, 139) });
 

@@ -323,7 +323,7 @@ public sealed class AiServer : IDisposable
     var bytes = ReadBody(req, res);
     if (bytes == null) return;
 
-    foreach (var (headers, start, length) in Multipart(bytes, boundary!))
+    foreach (var (headers, _, length) in Multipart(bytes, boundary!))
     {
       var disp = headers.TryGetValue("content-disposition", out var d) ? d : "";
       if (Param(disp, "name") != "file") continue;
