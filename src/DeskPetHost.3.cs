@@ -81,6 +81,7 @@ internal sealed partial class DeskPetHost : IDisposable
     /// <summary>独立顶层浮球窗口：原生菜单、Screen.WorkingArea 吸附（与气泡对话同一套坐标系，不走 WebView 潜在 DPI 偏差）。</summary>
     private sealed class FloatBallForm : Form
     {
+        private new int DeviceDpi => ScreenDpi();
         public event Action? UserHideRequested;
         public event Action? UserCloseRequested;
 

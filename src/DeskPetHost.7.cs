@@ -14,8 +14,23 @@ internal sealed partial class DeskPetHost : IDisposable
     /// <summary>OpenPetChatPanel 在没有桌宠窗口时使用的居中旁聊窗，创建一次后复用。</summary>
     private ChatPopup? _chat;
 
+    /// <summary>
+    /// Mono's WinForms has neither Control.DeviceDpi nor DpiChanged, and a method that names
+    /// either fails as a whole there; the ball and the side chat read this screen DPI instead.
+    /// </summary>
+    private static int ScreenDpi()
+    {
+        using var g = Graphics.FromHwnd(IntPtr.Zero);
+        return (int)g.DpiX;
+    }
+
     private sealed partial class ChatPopup : Form
     {
+        private new int DeviceDpi => ScreenDpi();
+
+        /// <summary>Stands for Control.DpiChanged, which Mono lacks; the DPI does not change there.</summary>
+        private new event EventHandler? DpiChanged;
+
         /// <summary>Set by the main window's chat panel; nothing in the popup reads it yet.</summary>
         public bool QuietAvatar { get; set; }
 
@@ -196,9 +211,7 @@ internal sealed partial class DeskPetHost : IDisposable
             catch { }
             try
             {
-                // ApplyLogicalSize makes the popup 400 logical pixels wide, so the width gives the
-                // DPI scale (DeviceDpi itself is missing on Mono and would fail this whole method).
-                float scale = Math.Max(1f, ClientSize.Width / 400f);
+                float scale = Math.Max(1f, DeviceDpi / 96f);
                 int w = Math.Max(1, Width), h = Math.Max(1, Height);
                 int d = Math.Min((int)Math.Round(40f * scale), Math.Min(w, h));
                 using var path = new GraphicsPath();
