@@ -35,6 +35,9 @@ static class Ui
 
     public static void Run(Action a) => Host.Invoke(a);
 
+    /// <summary>Queues a on the UI thread without waiting (for paths that open a modal dialog).</summary>
+    public static void Post(Action a) => Host.BeginInvoke(a);
+
     /// <summary>Runs an async piece on the UI thread and waits for it from the test thread.</summary>
     public static T Await<T>(Func<Task<T>> f, int ms = 20000)
     {
