@@ -30,7 +30,7 @@ internal sealed class OpenWaySettingsForm : Form
         TopMost = true;
         ShowInTaskbar = false;
         StartPosition = FormStartPosition.CenterScreen;
-        Size = new Size(420, 320);
+        Size = new Size(420, 368);
         BackColor = Color.FromArgb(248, 250, 252);
         DoubleBuffered = true;
         // KeyPreview lets the form see Escape and Enter before the focused child does, so Enter
@@ -135,6 +135,9 @@ internal sealed class OpenWaySettingsForm : Form
         // Docking runs from the last-added control, so title claims the top 48 px first and body's
         // Fill takes what is left. Swapping these adds would let body cover the title.
         Controls.Add(title);
+        // net48 and Mono fix the anchor when the button is added, against the new panel's 200 px;
+        // place it again now that the title spans the form.
+        close.Left = title.Width - 44;
 
         // The rounded region depends on the current size, so it is rebuilt on every resize as well
         // as on first show.
