@@ -1275,7 +1275,7 @@ internal sealed class BubbleBrowserForm : Form
             if (path.StartsWith(preview, StringComparison.OrdinalIgnoreCase))
             {
                 var rel = Path.GetRelativePath(_previewDir, path).Replace('\\', '/');
-                return "http://popo-preview.appassets/" + rel;
+                return "http://popo-preview.appassets/" + string.Join("/", rel.Split('/').Select(Uri.EscapeDataString));
             }
             if (path.StartsWith(asset, StringComparison.OrdinalIgnoreCase))
             {
@@ -1286,7 +1286,7 @@ internal sealed class BubbleBrowserForm : Form
             var copy = DateTime.UtcNow.Ticks.ToString("x") + "_" + Path.GetFileName(path);
             var dest = Path.Combine(_previewDir, copy);
             File.Copy(path, dest, true);
-            return "http://popo-preview.appassets/" + copy;
+            return "http://popo-preview.appassets/" + Uri.EscapeDataString(copy);
         }
         catch
         {

@@ -47,6 +47,8 @@ internal sealed class BubbleImageViewerForm : Form
         _pic.SizeMode = PictureBoxSizeMode.Zoom;
         _pic.BackColor = Color.FromArgb(15, 23, 42);
         _pic.MouseWheel += OnWheel;
+        // Under Mono a click does not give the window the keys by itself; the zoom keys and Esc need it.
+        _pic.MouseDown += (_, _) => Focus();
 
         Controls.Add(_pic);
         Controls.Add(hd);

@@ -392,6 +392,8 @@ internal sealed partial class DeskPetHost : IDisposable
             catch
             {
             }
+            // Where user32 is only a stand-in (Mono), SetWindowPos shows nothing: show it the managed way.
+            try { if (!IsDisposed && !Visible) Show(); } catch { }
         }
 
         public void SnapEdge(string edge, bool animate = true)

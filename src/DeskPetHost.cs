@@ -528,7 +528,7 @@ showTip();
         FloatPermanent = enabled;
         if (!enabled)
         {
-            try { _ball?.Hide(); } catch { }
+            try { if (_ball != null) { _ball.AllowAutoReshow = false; _ball.Hide(); } } catch { }
             return;
         }
         // With no open form nothing is queued, but FloatPermanent has already been set to true.
@@ -537,6 +537,7 @@ showTip();
             // This must come before showing, because HideDesktopPetCharacter also hides the ball.
             try { HideDesktopPetCharacter(destroy: false); } catch { }
             EnsureBall();
+            _ball!.AllowAutoReshow = true;
             _ball!.SnapEdge(string.IsNullOrWhiteSpace(edge) ? "right" : edge, true);
             try { _ball.ShowTopMostNoActivate(); } catch { }
         }));

@@ -5,7 +5,9 @@ namespace CyreTra;
 /// <summary>net48 缺的新 API：TextBox.PlaceholderText（用 ToolTip 显示）与 Environment.ProcessId / ProcessPath。</summary>
 internal static class Net48
 {
-    static readonly ToolTip Tip = new();
+    // Made on first use: a ToolTip needs a display, which the update and combo runs need not have.
+    static ToolTip? _tip;
+    static ToolTip Tip => _tip ??= new();
 
     extension(TextBox box)
     {
