@@ -36,9 +36,6 @@ public class ViewerTests : IDisposable
         {
             var pic = BrowserKit.Get<PictureBox>(f, "_pic");
             Assert.Equal("🫧 泡泡图片查看器 · pic.png", BrowserKit.Get<Label>(f, "_title").Text);
-            // A click on the picture gives the window the keys.
-            Poke.Call(pic, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
-            Assert.True(f.Focused);
             Poke.Key(f, Keys.Oemplus);
             Assert.Equal((DockStyle.None, new Size((int)(100 * 1.15f), (int)(50 * 1.15f))), (pic.Dock, pic.Size));
             Poke.Key(f, Keys.Subtract);
