@@ -537,8 +537,6 @@ internal sealed class ComposeForm : Form
   {
     if (e.Button == MouseButtons.Left)
     {
-      // Releasing mouse capture and then sending a non-client left-button-down on the caption lets
-      // Windows drag this borderless window.
       BubbleChrome.Drag(this);
     }
   }

@@ -35,27 +35,20 @@ internal sealed partial class DeskPetHost : IDisposable
         public bool QuietAvatar { get; set; }
 
         /// <summary>发送一条提问：页面就绪时直接发，否则存起来等 InitWebAsync 补发。</summary>
-        public void QueuePrompt(string? text)
-        {
-            if (!_ready)
-            {
-                _pendingSeed = text;
-                _pendingAuto = true;
-                return;
-            }
-            _ = EvalAsync("hostQueue(" + JsonSerializer.Serialize(text ?? "") + ")");
-        }
+        public void QueuePrompt(string? text) => Seed(text, true);
 
         /// <summary>只把文字放进输入框，不发送。</summary>
-        public void SeedInput(string? text)
+        public void SeedInput(string? text) => Seed(text, false);
+
+        private void Seed(string? text, bool autoSend)
         {
             if (!_ready)
             {
                 _pendingSeed = text;
-                _pendingAuto = false;
+                _pendingAuto = autoSend;
                 return;
             }
-            _ = EvalAsync("hostSeed(" + JsonSerializer.Serialize(text ?? "") + ")");
+            _ = EvalAsync((autoSend ? "hostQueue(" : "hostSeed(") + JsonSerializer.Serialize(text ?? "") + ")");
         }
 
         /// <summary>开新对话：清掉当前会话，让页面清空消息。</summary>
