@@ -226,24 +226,30 @@ internal sealed partial class DeskPetHost : IDisposable
             return Regex.Replace(text, @"\\\(([\s\S]+?)\\\)", m => "$" + m.Groups[1].Value.Trim() + "$");
         }
 
-        /// <summary>POST api/chat 并读 SSE：边读边推 hostThink/hostDelta，返回完整回答。</summary>
-        private async Task<string> ChatStreamAsync(string text, List<string>? attachments)
+        /// <summary>A client carrying the session cookie, and the server root; the same checks as ApiAsync.</summary>
+        private HttpClient SessionClient(TimeSpan timeout, out string root)
         {
-            string root = (_apiRoot() ?? "").TrimEnd('/');
+            root = (_apiRoot() ?? "").TrimEnd('/');
             if (string.IsNullOrWhiteSpace(root))
                 throw new Exception("未配置服务器地址");
             string cookie = _cookie() ?? "";
             if (string.IsNullOrWhiteSpace(cookie))
                 throw new Exception("请先在泡泡AI主窗口登录");
+            var http = new HttpClient { Timeout = timeout };
+            http.DefaultRequestHeaders.TryAddWithoutValidation("Cookie", cookie);
+            return http;
+        }
 
+        /// <summary>POST api/chat 并读 SSE：边读边推 hostThink/hostDelta，返回完整回答。</summary>
+        private async Task<string> ChatStreamAsync(string text, List<string>? attachments)
+        {
+            using var http = SessionClient(TimeSpan.FromMinutes(10), out var root);
             var body = new Dictionary<string, object?> { ["content"] = text ?? "", ["mode"] = _mode };
             if (!string.IsNullOrWhiteSpace(_chatId)) body["chat_id"] = _chatId;
             if (!string.IsNullOrWhiteSpace(_model)) body["model"] = _model;
             if (attachments is { Count: > 0 }) body["attachments"] = attachments;
             if (!string.IsNullOrWhiteSpace(_pptTemplateId)) body["ppt_template"] = _pptTemplateId;
 
-            using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
-            http.DefaultRequestHeaders.TryAddWithoutValidation("Cookie", cookie);
             using var req = new HttpRequestMessage(HttpMethod.Post, root + "/api/chat")
             {
                 Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json")
@@ -351,15 +357,7 @@ internal sealed partial class DeskPetHost : IDisposable
                 var bytes = Convert.FromBase64String(data ?? "");
                 if (bytes.Length > UploadMaxBytes)
                     throw new Exception(name + " 超过 25MB，无法上传");
-                string root = (_apiRoot() ?? "").TrimEnd('/');
-                if (string.IsNullOrWhiteSpace(root))
-                    throw new Exception("未配置服务器地址");
-                string cookie = _cookie() ?? "";
-                if (string.IsNullOrWhiteSpace(cookie))
-                    throw new Exception("请先在泡泡AI主窗口登录");
-
-                using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(120) };
-                http.DefaultRequestHeaders.TryAddWithoutValidation("Cookie", cookie);
+                using var http = SessionClient(TimeSpan.FromSeconds(120), out var root);
                 using var form = new MultipartFormDataContent();
                 var part = new ByteArrayContent(bytes);
                 part.Headers.ContentType = new MediaTypeHeaderValue(string.IsNullOrWhiteSpace(mime) ? "application/octet-stream" : mime);

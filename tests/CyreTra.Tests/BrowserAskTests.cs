@@ -17,11 +17,11 @@ public class BrowserAskTests : IDisposable
     {
         _ = Service.Url;
         var f = Ui.Run(() => { var b = BubbleBrowserForm.GetOrCreate(); b.Show(); return b; });
-        var log = Ui.Run(() => ChatKit.Get<RichTextBox>(f, "_askLog"));
+        var log = Ui.Run(() => Poke.Get<RichTextBox>(f, "_askLog"));
         // The service quotes the question back, so its popo-browse block comes back as an action.
         Ui.Run(() =>
         {
-            var input = ChatKit.Get<TextBox>(f, "_askInput");
+            var input = Poke.Get<TextBox>(f, "_askInput");
             input.Text = "scroll please\n```popo-browse\n{\"action\":\"scroll\",\"dy\":300}\n```";
             Poke.Key(input, Keys.Enter);
         });
@@ -30,10 +30,10 @@ public class BrowserAskTests : IDisposable
         Assert.Contains("【用户】\nscroll please", text);
         Assert.Contains("【当前页】", text);
         Assert.Contains("模式：fast", text);
-        Assert.True(Ui.Run(() => ChatKit.Get<Panel>(f, "_askPanel").Visible));
-        var web = Ui.Run(() => ChatKit.Get<BrowserTab>(f, "_cur").Web!);
-        Assert.Contains("window.scrollBy(0,300);", Ui.Run(() => ChatKit.Get<List<string>>(web.CoreWebView2, "Scripts")));
-        Assert.Equal(3, Ui.Run(() => ChatKit.Get<System.Collections.IList>(f, "_recent").Count));
+        Assert.True(Ui.Run(() => Poke.Get<Panel>(f, "_askPanel").Visible));
+        var web = Ui.Run(() => Poke.Get<BrowserTab>(f, "_cur").Web!);
+        Assert.Contains("window.scrollBy(0,300);", Ui.Run(() => Poke.Get<List<string>>(web.CoreWebView2, "Scripts")));
+        Assert.Equal(3, Ui.Run(() => Poke.Get<System.Collections.IList>(f, "_recent").Count));
     }
 
     // ---- FastChatClient: SSE forms and errors ----

@@ -10,22 +10,7 @@ namespace CyreTra.Tests;
 /// <summary>Shared by BrowserTests and ViewerTests: reflection, the stand-in's page, a small web server, files.</summary>
 static class BrowserKit
 {
-    const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
-
-    /// <summary>A (private) field or property, declared on the type or a base.</summary>
-    public static T Get<T>(object o, string name)
-    {
-        for (var t = o.GetType(); ; t = t.BaseType!)
-            if (t.GetField(name, Any) is { } f) return (T)f.GetValue(o)!;
-            else if (t.GetProperty(name, Any) is { } p) return (T)p.GetValue(o)!;
-    }
-
-    /// <summary>Calls a (private) method: on the object, or static on the type.</summary>
-    public static object? Call(object o, string method, params object[] args) =>
-        (o as Type ?? o.GetType()).GetMethod(method, Any)!.Invoke(o is Type ? null : o, args);
-
-    /// <summary>What the stand-in shows as the page's text.</summary>
-    public static string Text(WebView2 w) => w.CoreWebView2 is null ? "" : Get<string>(w.CoreWebView2, "Text");
+    public static string Text(WebView2 w) => w.CoreWebView2 is null ? "" : Poke.Get<string>(w.CoreWebView2, "Text");
 
     public static string Source(WebView2 w) => w.CoreWebView2?.Source ?? "";
 
@@ -41,7 +26,7 @@ static class BrowserKit
     public static Form? Dialog(Func<Form, bool> match) =>
         Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible && match(f));
 
-    public static string MessageText(Form box) => Get<string>(box, "msgbox_text");
+    public static string MessageText(Form box) => Poke.Get<string>(box, "msgbox_text");
 
     public static string Scratch()
     {
@@ -112,11 +97,11 @@ public class BrowserTests : IDisposable
 
     static BubbleBrowserForm Browser() => BubbleBrowserForm.GetOrCreate();
 
-    static List<BrowserTab> Tabs(BubbleBrowserForm f) => BrowserKit.Get<List<BrowserTab>>(f, "_tabs");
+    static List<BrowserTab> Tabs(BubbleBrowserForm f) => Poke.Get<List<BrowserTab>>(f, "_tabs");
 
-    static BrowserTab Cur(BubbleBrowserForm f) => BrowserKit.Get<BrowserTab>(f, "_cur");
+    static BrowserTab Cur(BubbleBrowserForm f) => Poke.Get<BrowserTab>(f, "_cur");
 
-    static Control Chip(BubbleBrowserForm f, BrowserTab t) => BrowserKit.Get<FlowLayoutPanel>(f, "_tabsFlow").Controls.Cast<Control>().Single(c => c.Tag == t);
+    static Control Chip(BubbleBrowserForm f, BrowserTab t) => Poke.Get<FlowLayoutPanel>(f, "_tabsFlow").Controls.Cast<Control>().Single(c => c.Tag == t);
 
     static string ChipTitle(BubbleBrowserForm f, BrowserTab t) => Chip(f, t).Controls.OfType<Label>().First(l => l.Text != "×").Text;
 
@@ -132,24 +117,24 @@ public class BrowserTests : IDisposable
         var f = Ui.Run(() => { BubbleBrowserForm.OpenUrl(null!, a); return Browser(); });
         var first = Ui.Run(() => Cur(f));
         Assert.True(Ui.WaitFor(() => Loaded(first, a, "hello first") && ChipTitle(f, first) == "Page first"));
-        Assert.Equal("127.0.0.1", Ui.Run(() => BrowserKit.Get<Label>(f, "_urlHost").Text));
+        Assert.Equal("127.0.0.1", Ui.Run(() => Poke.Get<Label>(f, "_urlHost").Text));
 
         Ui.Run(() =>
         {
-            Poke.Click(BrowserKit.Get<Label>(f, "_urlHost"));
-            var box = BrowserKit.Get<TextBox>(f, "_url");
+            Poke.Click(Poke.Get<Label>(f, "_urlHost"));
+            var box = Poke.Get<TextBox>(f, "_url");
             Assert.Equal(a, box.Text);
             box.Text = b;
             Poke.Key(box, Keys.Enter);
         });
         Assert.True(Ui.WaitFor(() => Loaded(first, b) && ChipTitle(f, first) == "Page second-page…"));
-        Ui.Run(() => Poke.Click(BrowserKit.Get<Button>(f, "_back")));
+        Ui.Run(() => Poke.Click(Poke.Get<Button>(f, "_back")));
         Assert.True(Ui.WaitFor(() => Loaded(first, a) && ChipTitle(f, first) == "Page first"));
-        Ui.Run(() => Poke.Click(BrowserKit.Get<Button>(f, "_fwd")));
+        Ui.Run(() => Poke.Click(Poke.Get<Button>(f, "_fwd")));
         Assert.True(Ui.WaitFor(() => Loaded(first, b)));
         int hits() { lock (BrowserKit.Hits) return BrowserKit.Hits["second-page-with-a-long-name"]; }
         var before = hits();
-        Ui.Run(() => Poke.Click(BrowserKit.Get<Button>(f, "_reload")));
+        Ui.Run(() => Poke.Click(Poke.Get<Button>(f, "_reload")));
         Assert.True(Ui.WaitFor(() => hits() == before + 1));
 
         // Ctrl+T opens the new-tab page; a click on the first chip switches back; Ctrl+W closes it.
@@ -158,10 +143,10 @@ public class BrowserTests : IDisposable
         Assert.True(Ui.WaitFor(() => Loaded(second, NewTab, "打开终端")));
         Ui.Run(() =>
         {
-            Assert.Equal(("new", 2, ""), (second.Kind, Tabs(f).Count, BrowserKit.Get<Label>(f, "_urlHost").Text));
+            Assert.Equal(("new", 2, ""), (second.Kind, Tabs(f).Count, Poke.Get<Label>(f, "_urlHost").Text));
             Poke.Click(Chip(f, first).Controls.OfType<Label>().First());
             Assert.Same(first, Cur(f));
-            Assert.Equal("127.0.0.1", BrowserKit.Get<Label>(f, "_urlHost").Text);
+            Assert.Equal("127.0.0.1", Poke.Get<Label>(f, "_urlHost").Text);
             Poke.Key(f, Keys.Control | Keys.W);
             Assert.Equal([second], Tabs(f));
             Assert.Same(second, Cur(f));
@@ -173,7 +158,7 @@ public class BrowserTests : IDisposable
 
         Ui.Run(() =>
         {
-            var buttons = Poke.All(BrowserKit.Get<Panel>(f, "_tabBar")).OfType<Button>().ToList();
+            var buttons = Poke.All(Poke.Get<Panel>(f, "_tabBar")).OfType<Button>().ToList();
             var normal = f.Bounds;
             Poke.Click(buttons.Single(x => x.Text == "□"));
             Assert.Equal(Screen.FromControl(f).WorkingArea, f.Bounds);
@@ -181,7 +166,7 @@ public class BrowserTests : IDisposable
             Assert.Equal(normal, f.Bounds);
             Poke.Click(buttons.Single(x => x.Text == "–"));
             // With no window manager on this X server the window stays up; the form keeps the state asked for.
-            Assert.Equal(FormWindowState.Minimized, BrowserKit.Get<FormWindowState>(f, "window_state"));
+            Assert.Equal(FormWindowState.Minimized, Poke.Get<FormWindowState>(f, "window_state"));
             Poke.Click(buttons.Single(x => x.Text == "×"));
             Assert.True(f.IsDisposed);
             Assert.NotSame(f, Browser());
@@ -244,14 +229,14 @@ public class BrowserTests : IDisposable
         var page = Ui.Run(() => Cur(f));
         Assert.True(Ui.WaitFor(() => Loaded(page, NewTab)));
         Ui.Run(() => BrowserKit.Post(page.Web, "{\"action\":\"ask\"}"));
-        Assert.True(Ui.Run(() => BrowserKit.Get<Panel>(f, "_askPanel").Visible));
+        Assert.True(Ui.Run(() => Poke.Get<Panel>(f, "_askPanel").Visible));
 
         Ui.Run(() => BrowserKit.Post(page.Web, "{\"action\":\"openCloud\"}"));
         Assert.True(Ui.WaitFor(() => Cur(f) != page && Loaded(Cur(f), "http://popo-preview.appassets/cloud.html", "打开主站") && ChipTitle(f, Cur(f)) == "云盘文件"));
 
         Ui.Run(() => BrowserKit.Post(page.Web, "{\"action\":\"openTerminal\"}"));
         var term = Ui.Run(() => Cur(f));
-        Assert.Equal(("term", "终端"), Ui.Run(() => (term.Kind, BrowserKit.Get<Label>(f, "_urlHost").Text)));
+        Assert.Equal(("term", "终端"), Ui.Run(() => (term.Kind, Poke.Get<Label>(f, "_urlHost").Text)));
         Ui.Run(() => { term.TermIn!.Text = "echo popo-$((6*7))"; Poke.Key(term.TermIn, Keys.Enter); });
         Assert.True(Ui.WaitFor(() => term.TermOut!.Text.Contains("泡泡终端") && term.TermOut.Text.Contains("\npopo-42")), Ui.Run(() => term.TermOut!.Text));
 
@@ -278,7 +263,7 @@ public class BrowserTests : IDisposable
     public void NormalizeAddress_UrlSearchOrLocalPath(string typed, string expected)
     {
         if (typed == "TEMP") typed = expected = BrowserKit.Scratch();
-        Assert.Equal(expected, BrowserKit.Call(typeof(BubbleBrowserForm), "NormalizeAddress", typed));
+        Assert.Equal(expected, Poke.Call(typeof(BubbleBrowserForm), "NormalizeAddress", typed));
     }
 
     [Theory]
@@ -293,7 +278,7 @@ public class BrowserTests : IDisposable
         var path = Path.Combine(where == "preview" ? preview : where == "assets" ? Path.Combine(Service.DataDir, "bubble-browser-assets") : BrowserKit.Scratch(), name);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         if (where is "preview" or "elsewhere") File.WriteAllText(path, "content of " + name);
-        var url = Ui.Run(() => (string)BrowserKit.Call(f, "ToAssetUrl", path)!);
+        var url = Ui.Run(() => (string)Poke.Call(f, "ToAssetUrl", path)!);
         Assert.StartsWith(prefix, url);
         if (where is "preview" or "assets") Assert.Equal(prefix, url);
         // The address names a copy in the preview folder, which the page view maps to.

@@ -14,17 +14,6 @@ static class ChatKit
 {
     const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
 
-    public static T Get<T>(object o, string name)
-    {
-        for (var t = o.GetType(); ; t = t.BaseType!)
-            if (t.GetField(name, Any) is { } f) return (T)f.GetValue(o)!;
-            else if (t.GetProperty(name, Any) is { } p) return (T)p.GetValue(o)!;
-    }
-
-    public static void Set(object o, string name, object? v) => o.GetType().GetField(name, Any)!.SetValue(o, v);
-
-    public static object? Call(object o, string method, params object?[] args) => o.GetType().GetMethod(method, Any)!.Invoke(o, args);
-
     /// <summary>Raises a mouse event on a control as the mouse would.</summary>
     public static void Mouse(Control c, string on, int x, int y) =>
         typeof(Control).GetMethod(on, Any, null, [typeof(MouseEventArgs)], null)!.Invoke(c, [new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)]);
@@ -34,7 +23,7 @@ static class ChatKit
     static CoreWebView2 Core(Form f) => Poke.All(f).OfType<WebView2>().First().CoreWebView2;
 
     /// <summary>The side chat page has loaded in the stand-in (its scripts now stay recorded).</summary>
-    public static bool Ready(Form f) => Get<bool>(f, "_ready") && Core(f) is { } c && Get<string>(c, "Text").Length > 0;
+    public static bool Ready(Form f) => Poke.Get<bool>(f, "_ready") && Core(f) is { } c && Poke.Get<string>(c, "Text").Length > 0;
 
     /// <summary>The page posts a web message (typed into the stand-in's box under the page).</summary>
     public static void Post(Form f, string json) => Ui.Run(() =>
@@ -45,7 +34,7 @@ static class ChatKit
     });
 
     /// <summary>The arguments of the calls fn(…) the program ran on the page, decoded.</summary>
-    public static List<JsonElement> Calls(Form f, string fn) => Get<List<string>>(Core(f), "Scripts")
+    public static List<JsonElement> Calls(Form f, string fn) => Poke.Get<List<string>>(Core(f), "Scripts")
         .Where(s => s.StartsWith(fn + "(")).Select(s => s.Substring(fn.Length + 1, s.Length - fn.Length - 2))
         .Select(a => JsonDocument.Parse(a.Length == 0 ? "null" : a).RootElement.Clone()).ToList();
 
@@ -234,10 +223,10 @@ public class ChatTests : IDisposable
         var popup = Ui.Run(() => (Form)Activator.CreateInstance(typeof(DeskPetHost).GetNestedType("ChatPopup", BindingFlags.NonPublic)!,
             (Func<string?>)(() => server.Url), (Func<string?>)(() => "ai_session=x"))!);
         string got;
-        try { got = Ui.Await(() => (Task<string>)ChatKit.Call(popup, "ChatStreamAsync", "hi", null)!); }
+        try { got = Ui.Await(() => (Task<string>)Poke.Call(popup, "ChatStreamAsync", "hi", null)!); }
         catch (AggregateException ex) { got = "!" + ex.InnerException!.Message; }
         Assert.Equal(expected, got);
-        Assert.Equal(chatId, Ui.Run(() => ChatKit.Get<string?>(popup, "_chatId")));
+        Assert.Equal(chatId, Ui.Run(() => Poke.Get<string?>(popup, "_chatId")));
         Ui.Run(popup.Dispose);
     }
 
@@ -280,7 +269,7 @@ public class ChatTests : IDisposable
         _ = Service.Url;
         var host = Ui.Run(() => { var f = new HostForm([]); f.Show(); return f; });
         ballBox = Ui.Run(() => Poke.All(host).OfType<CheckBox>().Single(c => c.Text == "桌面悬浮球"));
-        return Ui.Run(() => ChatKit.Get<DeskPetHost>(host, "_pet"));
+        return Ui.Run(() => Poke.Get<DeskPetHost>(host, "_pet"));
     }
 
     [Fact]
@@ -288,8 +277,8 @@ public class ChatTests : IDisposable
     {
         var pet = MainWindowPet(out var box);
         Ui.Run(() => box.Checked = true);
-        Assert.True(Ui.WaitFor(() => ChatKit.Get<Form?>(pet, "_ball") is { Visible: true }), "ball not shown");
-        var ball = Ui.Run(() => ChatKit.Get<Form>(pet, "_ball"));
+        Assert.True(Ui.WaitFor(() => Poke.Get<Form?>(pet, "_ball") is { Visible: true }), "ball not shown");
+        var ball = Ui.Run(() => Poke.Get<Form>(pet, "_ball"));
         var wa = Ui.Run(() => Screen.PrimaryScreen!.WorkingArea);
         var at = Ui.Run(() => ball.Location);
         Assert.Equal(new Point(wa.Right - ball.Width - 16, wa.Top + wa.Height / 2 - ball.Height / 2), at);
@@ -297,11 +286,11 @@ public class ChatTests : IDisposable
         // A drag moves the ball and opens nothing.
         Ui.Run(() => { ChatKit.Mouse(ball, "OnMouseDown", 10, 10); ChatKit.Mouse(ball, "OnMouseMove", -30, 10); ChatKit.Mouse(ball, "OnMouseUp", -30, 10); });
         Assert.Equal(new Point(at.X - 40, at.Y), Ui.Run(() => ball.Location));
-        Assert.Null(Ui.Run(() => ChatKit.Get<Form?>(ball, "_chat")));
+        Assert.Null(Ui.Run(() => Poke.Get<Form?>(ball, "_chat")));
 
         // A click opens the side chat beside the ball, on its screen-centre side.
         Ui.Run(() => { ChatKit.Mouse(ball, "OnMouseDown", 10, 10); ChatKit.Mouse(ball, "OnMouseUp", 11, 10); });
-        var chat = Ui.Run(() => ChatKit.Get<Form>(ball, "_chat"));
+        var chat = Ui.Run(() => Poke.Get<Form>(ball, "_chat"));
         Assert.True(Ui.Run(() => chat.Visible));
         Assert.Equal(Ui.Run(() => ball.Left - chat.Width - 12), Ui.Run(() => chat.Left));
         Assert.Equal(Ui.Run(() => ball.Top + ball.Height / 2 - chat.Height / 2), Ui.Run(() => chat.Top));
@@ -312,8 +301,8 @@ public class ChatTests : IDisposable
     {
         var pet = MainWindowPet(out var box);
         Ui.Run(() => box.Checked = true);
-        Assert.True(Ui.WaitFor(() => ChatKit.Get<Form?>(pet, "_ball") is { Visible: true }));
-        var ball = Ui.Run(() => ChatKit.Get<Form>(pet, "_ball"));
+        Assert.True(Ui.WaitFor(() => Poke.Get<Form?>(pet, "_ball") is { Visible: true }));
+        var ball = Ui.Run(() => Poke.Get<Form>(pet, "_ball"));
         ToolStripItem Item(string text) => Ui.Run(() => ball.ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(i => i.Text == text));
         bool Stays(bool visible) { Thread.Sleep(300); return Ui.Run(() => ball.Visible) == visible; }
 
@@ -323,7 +312,7 @@ public class ChatTests : IDisposable
         Assert.True(Ui.WaitFor(() => ball.Visible), "check box on again");
 
         Ui.Run(Item("弹窗对话").PerformClick);
-        Assert.True(Ui.Run(() => ChatKit.Get<Form>(ball, "_chat").Visible));
+        Assert.True(Ui.Run(() => Poke.Get<Form>(ball, "_chat").Visible));
 
         foreach (var menu in new[] { "隐藏", "关闭桌面悬浮球" })
         {
@@ -350,8 +339,8 @@ public class ChatTests : IDisposable
         Assert.Contains("data-act=chat", File.ReadAllText(file));
 
         Ui.Run(() => { pet.FloatPermanent = true; pet.ShowFile(file); });
-        Assert.True(Ui.WaitFor(() => ChatKit.Get<Form?>(pet, "_ball") is { Visible: true }), "ShowFile");
-        var ball = Ui.Run(() => ChatKit.Get<Form>(pet, "_ball"));
+        Assert.True(Ui.WaitFor(() => Poke.Get<Form?>(pet, "_ball") is { Visible: true }), "ShowFile");
+        var ball = Ui.Run(() => Poke.Get<Form>(pet, "_ball"));
         Ui.Run(() => pet.ShowLocalDeskPet("left"));
         Assert.True(Ui.WaitFor(() => ball.Visible && ball.Left == Screen.PrimaryScreen!.WorkingArea.Left + 16), "ShowLocalDeskPet left");
         Ui.Run(() => { ball.WindowState = FormWindowState.Minimized; pet.KeepVisible(); });

@@ -11,9 +11,7 @@ public class HostTests
         return dir;
     }
 
-    static List<BrowserTab> Tabs() => Ui.Run(() =>
-        (List<BrowserTab>)typeof(BubbleBrowserForm).GetField("_tabs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-            .GetValue(BubbleBrowserForm.GetOrCreate())!);
+    static List<BrowserTab> Tabs() => Ui.Run(() => Poke.Get<List<BrowserTab>>(BubbleBrowserForm.GetOrCreate(), "_tabs"));
 
     [Fact]
     public void MainWindowShowsSessionAndOpensCommandLineTargetsThroughTheOpener()

@@ -105,8 +105,22 @@ static class Poke
 
     public static void Key(Control c, Keys k) => Call(c, "OnKeyDown", new KeyEventArgs(k));
 
-    public static void Call(object o, string method, params object[] args) =>
-        o.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)!.Invoke(o, args);
+    const System.Reflection.BindingFlags Any = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static
+        | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public;
+
+    /// <summary>Calls a (private) method: on the object, or static on the type.</summary>
+    public static object? Call(object o, string method, params object?[] args) =>
+        (o as Type ?? o.GetType()).GetMethod(method, Any)!.Invoke(o is Type ? null : o, args);
+
+    /// <summary>A (private) field or property, declared on the type or a base.</summary>
+    public static T Get<T>(object o, string name)
+    {
+        for (var t = o.GetType(); ; t = t.BaseType!)
+            if (t.GetField(name, Any) is { } f) return (T)f.GetValue(o)!;
+            else if (t.GetProperty(name, Any) is { } p) return (T)p.GetValue(o)!;
+    }
+
+    public static void Set(object o, string name, object? v) => o.GetType().GetField(name, Any)!.SetValue(o, v);
 
     /// <summary>Every control under c, depth first.</summary>
     public static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(All(k)));

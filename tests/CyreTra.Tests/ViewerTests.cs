@@ -10,7 +10,7 @@ public class ViewerTests : IDisposable
         return Application.OpenForms.OfType<BubbleImageViewerForm>().Last();
     });
 
-    static Image? Img(BubbleImageViewerForm f) => BrowserKit.Get<Image?>(f, "_img");
+    static Image? Img(BubbleImageViewerForm f) => Poke.Get<Image?>(f, "_img");
 
     /// <summary>Waits for the warning box of the given title, reads its text and closes it.</summary>
     static string Warning(string title)
@@ -34,8 +34,8 @@ public class ViewerTests : IDisposable
         Assert.True(Ui.WaitFor(() => Img(f)?.Size == new Size(100, 50)));
         Ui.Run(() =>
         {
-            var pic = BrowserKit.Get<PictureBox>(f, "_pic");
-            Assert.Equal("🫧 泡泡图片查看器 · pic.png", BrowserKit.Get<Label>(f, "_title").Text);
+            var pic = Poke.Get<PictureBox>(f, "_pic");
+            Assert.Equal("🫧 泡泡图片查看器 · pic.png", Poke.Get<Label>(f, "_title").Text);
             Poke.Key(f, Keys.Oemplus);
             Assert.Equal((DockStyle.None, new Size((int)(100 * 1.15f), (int)(50 * 1.15f))), (pic.Dock, pic.Size));
             Poke.Key(f, Keys.Subtract);
@@ -53,7 +53,7 @@ public class ViewerTests : IDisposable
         var got = ShowImage("cloud://file/9", "云盘图.png", () => Task.FromResult<(byte[]?, string?)>((BrowserKit.Png(20, 10), null)));
         Assert.True(Ui.WaitFor(() => Img(web)?.Size == new Size(60, 30) && Img(got)?.Size == new Size(20, 10)));
         Assert.Equal(("🫧 泡泡图片查看器 · web.png", "🫧 泡泡图片查看器 · 云盘图.png"),
-            Ui.Run(() => (BrowserKit.Get<Label>(web, "_title").Text, BrowserKit.Get<Label>(got, "_title").Text)));
+            Ui.Run(() => (Poke.Get<Label>(web, "_title").Text, Poke.Get<Label>(got, "_title").Text)));
     }
 
     [Theory]
@@ -85,7 +85,7 @@ public class ViewerTests : IDisposable
             BubbleAppForm.ShowPath(null!, p);
             return Application.OpenForms.OfType<BubbleAppForm>().Last();
         });
-        var web = (Func<BubbleAppForm, Microsoft.Web.WebView2.WinForms.WebView2>)(f => BrowserKit.Get<Microsoft.Web.WebView2.WinForms.WebView2>(f, "_web"));
+        var web = (Func<BubbleAppForm, Microsoft.Web.WebView2.WinForms.WebView2>)(f => Poke.Get<Microsoft.Web.WebView2.WinForms.WebView2>(f, "_web"));
 
         var a = Show(json);
         var b = Show(png);
@@ -93,7 +93,7 @@ public class ViewerTests : IDisposable
         Assert.True(Ui.WaitFor(() => BrowserKit.Source(web(a)) == new Uri(json).AbsoluteUri && BrowserKit.Text(web(a)).Contains("value in json")));
         Assert.True(Ui.WaitFor(() => BrowserKit.Source(web(b)) == new Uri(png).AbsoluteUri && BrowserKit.Text(web(b)).StartsWith("(binary content")));
         Assert.True(Ui.WaitFor(() => BrowserKit.Text(web(c)).Contains("🫧 model.step\r\n" + other + "\r\n9 B · STEP 文件")));
-        Assert.Equal(("🫧 泡泡应用 · model.step", other + " · 9 B"), Ui.Run(() => (BrowserKit.Get<Label>(c, "_title").Text, BrowserKit.Get<Label>(c, "_meta").Text)));
+        Assert.Equal(("🫧 泡泡应用 · model.step", other + " · 9 B"), Ui.Run(() => (Poke.Get<Label>(c, "_title").Text, Poke.Get<Label>(c, "_meta").Text)));
 
         // 打开位置 runs explorer /select with the file; an explorer.exe on PATH stands in and writes down its arguments.
         var bin = BrowserKit.Scratch();
