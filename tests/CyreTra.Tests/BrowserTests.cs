@@ -61,10 +61,7 @@ static class BrowserKit
     public static readonly Dictionary<string, int> Hits = new();
     static readonly Lazy<string> Server = new(() =>
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-        probe.Stop();
+        var url = Service.LoopbackRoot();
         var http = new HttpListener();
         http.Prefixes.Add(url);
         http.Start();

@@ -70,10 +70,7 @@ static class ChatKit
 
         public Canned(int status, string type, string body)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var root = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
+            var root = Service.LoopbackRoot();
             Url = root + "ai-server/";
             _http.Prefixes.Add(root);
             _http.Start();

@@ -77,18 +77,24 @@ static class Service
     public const string Token = "test-session-token-0123456789abcdef";
     static readonly Lazy<string> Root = new(() =>
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        var server = new AiServer("http://127.0.0.1:" + port + "/", Token);
-        server.Start();
-        var url = "http://127.0.0.1:" + port + "/ai-server/";
+        var root = LoopbackRoot();
+        new AiServer(root, Token).Start();
+        var url = root + "ai-server/";
         Directory.CreateDirectory(DataDir);
         File.WriteAllText(Path.Combine(DataDir, "ai_session.bak"), Token, Encoding.UTF8);
         UsePrefs(url);
         return url;
     });
+
+    /// <summary>http://127.0.0.1:PORT/ on a port that is free now.</summary>
+    public static string LoopbackRoot()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return "http://127.0.0.1:" + port + "/";
+    }
 
     public static string DataDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CyreTra");
 
