@@ -29,7 +29,7 @@ internal sealed partial class DeskPetHost : IDisposable
         private new int DeviceDpi => ScreenDpi();
 
         /// <summary>Stands for Control.DpiChanged, which Mono lacks; the DPI does not change there.</summary>
-        private new event EventHandler? DpiChanged;
+        private new event EventHandler? DpiChanged { add { } remove { } }
 
         /// <summary>Set by the main window's chat panel; nothing in the popup reads it yet.</summary>
         public bool QuietAvatar { get; set; }
