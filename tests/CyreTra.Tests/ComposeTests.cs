@@ -1,23 +1,19 @@
-using System.Reflection;
-
 namespace CyreTra.Tests;
 
 /// <summary>Job 11 (AI帮写): bubble → compose window → service → focused box or clipboard; its text rules.</summary>
 public class ComposeTests
 {
-    static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o)!;
-
     /// <summary>Enables AI帮写, clicks the bubble and waits for the compose window to be ready.</summary>
     static (AssistHost host, ComposeForm compose) OpenCompose(Func<string> cookie)
     {
         var url = Service.Url;
         var host = Ui.Run(() => new AssistHost(() => BubbleSession.ServerUrl, cookie));
         Ui.Run(() => host.Enabled = true);
-        var bubble = Ui.Run(() => Field<BubbleForm>(host, "_bubble"));
+        var bubble = Ui.Run(() => Poke.Get<BubbleForm>(host, "_bubble"));
         Assert.True(Ui.Run(() => bubble.Visible));
         Ui.Run(() => Poke.Call(bubble, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 20, 20, 0)));
-        var compose = Ui.Run(() => Field<ComposeForm>(host, "_compose"));
-        Assert.True(Ui.WaitFor(() => compose.Visible && Field<Button>(compose, "_go").Enabled), "compose window not ready");
+        var compose = Ui.Run(() => Poke.Get<ComposeForm>(host, "_compose"));
+        Assert.True(Ui.WaitFor(() => compose.Visible && Poke.Get<Button>(compose, "_go").Enabled), "compose window not ready");
         return (host, compose);
     }
 
@@ -28,13 +24,13 @@ public class ComposeTests
         try
         {
             Ui.Run(() => Clipboard.Clear());
-            Assert.Equal("（文字读取不足，将用窗口截屏辅助识别上下文）", Ui.Run(() => Field<TextBox>(compose, "_ctxPreview").Text));
+            Assert.Equal("（文字读取不足，将用窗口截屏辅助识别上下文）", Ui.Run(() => Poke.Get<TextBox>(compose, "_ctxPreview").Text));
             Ui.Run(() =>
             {
-                Field<TextBox>(compose, "_hint").Text = "约明天晚饭<think>内心草稿</think>";
+                Poke.Get<TextBox>(compose, "_hint").Text = "约明天晚饭<think>内心草稿</think>";
                 Poke.Click(Poke.All(compose).OfType<Button>().Single(b => b.Text == "更客气"));
-                Field<Button>(compose, "_modeDoc").PerformClick();
-                Field<Button>(compose, "_go").PerformClick();
+                Poke.Get<Button>(compose, "_modeDoc").PerformClick();
+                Poke.Get<Button>(compose, "_go").PerformClick();
             });
             Assert.True(Ui.WaitFor(() => !compose.Visible && Clipboard.ContainsText()), "no reply");
             var reply = Ui.Run(() => Clipboard.GetText());
@@ -54,13 +50,13 @@ public class ComposeTests
         var (host, compose) = OpenCompose(() => cookie);
         try
         {
-            Ui.Run(() => Field<Button>(compose, "_go").PerformClick());
+            Ui.Run(() => Poke.Get<Button>(compose, "_go").PerformClick());
             Form? box = null;
             Assert.True(Ui.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm")) != null), "no error box");
-            Assert.Equal("AI帮写失败：" + message, Ui.Run(() => Field<Label>(compose, "_status").Text));
+            Assert.Equal("AI帮写失败：" + message, Ui.Run(() => Poke.Get<Label>(compose, "_status").Text));
             Ui.Run(() => box!.Close());
             Assert.True(Ui.WaitFor(() => box!.IsDisposed || !box.Visible));
-            Assert.True(Ui.Run(() => compose.Visible && Field<Button>(compose, "_go").Enabled));
+            Assert.True(Ui.Run(() => compose.Visible && Poke.Get<Button>(compose, "_go").Enabled));
         }
         finally { Ui.Run(() => host.Dispose()); Ui.CloseAll(); }
     }
@@ -76,8 +72,7 @@ public class ComposeTests
     [InlineData("  a\n\n\n\nb  ", "a\n\nb")]
     public void StripSendable_DropsReasoningAndKeepsTextAfterMarkers(string raw, string sent)
     {
-        var strip = typeof(AssistHost).GetMethod("StripSendable", BindingFlags.Static | BindingFlags.NonPublic)!;
-        Assert.Equal(sent, strip.Invoke(null, [raw]));
+        Assert.Equal(sent, Poke.Call(typeof(AssistHost), "StripSendable", raw));
     }
 
     [Theory]
