@@ -208,6 +208,10 @@ public class CoreWebView2Environment
   {
   }
 
-  public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null) =>
-    Task.FromResult(new CoreWebView2Environment());
+  /// <summary>Completes after the call returns, as the real environment is made asynchronously.</summary>
+  public static async Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null)
+  {
+    await Task.Yield();
+    return new CoreWebView2Environment();
+  }
 }

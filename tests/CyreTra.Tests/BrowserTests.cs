@@ -185,10 +185,14 @@ public class BrowserTests : IDisposable
             ("xl/worksheets/sheet1.xml", $"<worksheet xmlns='{Sheet}'><sheetData><row><c t='s'><v>0</v></c><c><v>42</v></c></row></sheetData></worksheet>"));
         BrowserKit.Zip(Path.Combine(dir, "c.pptx"), ("ppt/slides/slide1.xml", Slide("Slide words")));
 
+        // As in a run's first browser, the environment is made anew; opened on a folder, it shows only
+        // that folder (no extra 新标签页).
+        Poke.Set(typeof(BubbleBrowserForm), "_env", null);
         var f = Ui.Run(() => { BubbleBrowserForm.OpenPath(null!, dir); return Browser(); });
         var folder = Ui.Run(() => Cur(f));
         Assert.True(Ui.WaitFor(() => Loaded(folder, "http://popo-preview.appassets/", "📁 docs")));
         Assert.Equal("proj 文件夹", Ui.Run(() => ChipTitle(f, folder)));
+        Assert.Equal(1, Ui.Run(() => Tabs(f).Count));
 
         // Each entry as the folder page's link posts it: {action:'openPath', url:path}.
         foreach (var (name, text) in new[]

@@ -126,7 +126,8 @@ static class Poke
             else if (t.GetProperty(name, Any) is { } p) return (T)p.GetValue(o)!;
     }
 
-    public static void Set(object o, string name, object? v) => o.GetType().GetField(name, Any)!.SetValue(o, v);
+    /// <summary>Sets a (private) field: on the object, or static on the type.</summary>
+    public static void Set(object o, string name, object? v) => (o as Type ?? o.GetType()).GetField(name, Any)!.SetValue(o is Type ? null : o, v);
 
     /// <summary>Every control under c, depth first.</summary>
     public static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(All(k)));
