@@ -105,6 +105,7 @@ internal sealed class ComposeForm : Form
     close.Click += (_, _) => CancelWait();
     // Keeps the close button 14 px from the card's right edge as the card resizes.
     _card.Resize += (_, _) => close.Location = new(_card.Width - close.Width - 14, 12);
+    close.Location = new(_card.Width - close.Width - 14, 12);
 
     _modeChat = MakeModeBtn("帮写回复", 18, 46);
     _modeDoc = MakeModeBtn("工作文档", 128, 46);
