@@ -483,31 +483,37 @@ internal sealed class AssistHost : IDisposable
     _compose.SetMeta(_lastApp, context, draft, ctxSource);
     _compose.StopThinking();
 
-    var ok = await _compose.WaitForUserAsync();
-    if (!ok) return;
-
-    var instruction = _compose.Instruction;
-    var useContext = _compose.CapturedContext;
-    var useDraft = _compose.CapturedDraft;
-
-    _compose.StartThinking("思考中");
-    try
+    // After an error or an empty reply the window stays open and waits again, so the next
+    // 生成并填入 sends again.
+    while (true)
     {
-      if (_refreshCookie != null) await _refreshCookie();
-      var reply = await ComposeAsync(useContext, instruction, useDraft, _lastApp, shotB64, _compose.Tone, _compose.Mode);
-      if (string.IsNullOrWhiteSpace(reply))
+      var ok = await _compose.WaitForUserAsync();
+      if (!ok) return;
+
+      var instruction = _compose.Instruction;
+      var useContext = _compose.CapturedContext;
+      var useDraft = _compose.CapturedDraft;
+
+      _compose.StartThinking("思考中");
+      try
       {
-        _compose.StopThinking(); _compose.SetStatus("没有生成内容，请再试一次。", true);
+        if (_refreshCookie != null) await _refreshCookie();
+        var reply = await ComposeAsync(useContext, instruction, useDraft, _lastApp, shotB64, _compose.Tone, _compose.Mode);
+        if (string.IsNullOrWhiteSpace(reply))
+        {
+          _compose.StopThinking(); _compose.SetStatus("没有生成内容，请再试一次。", true);
+          continue;
+        }
+        // The compose window is hidden first so it is no longer in front when the paste goes out.
+        _compose.Hide();
+        PasteIntoFocused(reply);
         return;
       }
-      // The compose window is hidden first so it is no longer in front when the paste goes out.
-      _compose.Hide();
-      PasteIntoFocused(reply);
-    }
-    catch (Exception ex)
-    {
-      _compose.StopThinking(); _compose.SetStatus("AI帮写失败：" + ex.Message, true);
-      MessageBox.Show("AI帮写失败：\n" + ex.Message, "泡泡AI · AI帮写", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+      catch (Exception ex)
+      {
+        _compose.StopThinking(); _compose.SetStatus("AI帮写失败：" + ex.Message, true);
+        MessageBox.Show("AI帮写失败：\n" + ex.Message, "泡泡AI · AI帮写", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+      }
     }
   }
 

@@ -50,13 +50,18 @@ public class ComposeTests
         var (host, compose) = OpenCompose(() => cookie);
         try
         {
-            Ui.Run(() => Poke.Get<Button>(compose, "_go").PerformClick());
-            Form? box = null;
-            Assert.True(Ui.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm")) != null), "no error box");
-            Assert.Equal("AI帮写失败：" + message, Ui.Run(() => Poke.Get<Label>(compose, "_status").Text));
-            Ui.Run(() => box!.Close());
-            Assert.True(Ui.WaitFor(() => box!.IsDisposed || !box.Visible));
-            Assert.True(Ui.Run(() => compose.Visible && Poke.Get<Button>(compose, "_go").Enabled));
+            // After the error the window waits for the user again: a second 生成并填入 sends again.
+            for (var attempt = 0; attempt < 2; attempt++)
+            {
+                Assert.True(Ui.WaitFor(() => Poke.Get<object?>(compose, "_waitUser") != null), "not waiting " + attempt);
+                Ui.Run(() => Poke.Get<Button>(compose, "_go").PerformClick());
+                Form? box = null;
+                Assert.True(Ui.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm")) != null), "no error box");
+                Assert.Equal("AI帮写失败：" + message, Ui.Run(() => Poke.Get<Label>(compose, "_status").Text));
+                Ui.Run(() => box!.Close());
+                Assert.True(Ui.WaitFor(() => box!.IsDisposed || !box.Visible));
+                Assert.True(Ui.Run(() => compose.Visible && Poke.Get<Button>(compose, "_go").Enabled));
+            }
         }
         finally { Ui.Run(() => host.Dispose()); Ui.CloseAll(); }
     }
