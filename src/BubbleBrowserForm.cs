@@ -75,6 +75,8 @@ internal sealed class BubbleBrowserForm : Form
     readonly RichTextBox _askLog = new();
     readonly TextBox _askInput = new();
     readonly Label _askPlaceholder = new();
+    /// <summary>Where AppendAsk began the last entry's text (the answer UpdateLastAsk rewrites).</summary>
+    int _askTextStart = -1;
 
     readonly List<BrowserTab> _tabs = new();
     BrowserTab? _cur;
@@ -994,6 +996,7 @@ internal sealed class BubbleBrowserForm : Form
         _askLog.AppendText(who + "\n");
         _askLog.SelectionFont = _askLog.Font;
         _askLog.SelectionColor = Color.FromArgb(15, 23, 42);
+        _askTextStart = _askLog.TextLength;
         _askLog.AppendText(text);
         _askLog.ScrollToCaret();
     }
@@ -1001,10 +1004,8 @@ internal sealed class BubbleBrowserForm : Form
     void UpdateLastAsk(string text)
     {
         if (_askLog.IsDisposed) return;
-        var marker = "泡泡\n";
-        var idx = _askLog.Text.LastIndexOf(marker, StringComparison.Ordinal);
-        if (idx < 0) { AppendAsk("泡泡", text); return; }
-        _askLog.Select(idx + marker.Length, _askLog.TextLength - (idx + marker.Length));
+        if (_askTextStart < 0) { AppendAsk("泡泡", text); return; }
+        _askLog.Select(_askTextStart, _askLog.TextLength - _askTextStart);
         _askLog.SelectedText = text;
         _askLog.SelectionStart = _askLog.TextLength;
         _askLog.ScrollToCaret();

@@ -18,16 +18,18 @@ public class BrowserAskTests : IDisposable
         _ = Service.Url;
         var f = Ui.Run(() => { var b = BubbleBrowserForm.GetOrCreate(); b.Show(); return b; });
         var log = Ui.Run(() => Poke.Get<RichTextBox>(f, "_askLog"));
-        // The service quotes the question back, so its popo-browse block comes back as an action.
+        // The service quotes the question back, so its popo-browse block comes back as an action, and
+        // the answer holds "泡泡" at a line end.
         Ui.Run(() =>
         {
             var input = Poke.Get<TextBox>(f, "_askInput");
-            input.Text = "scroll please\n```popo-browse\n{\"action\":\"scroll\",\"dy\":300}\n```";
+            input.Text = "我叫泡泡\nscroll please\n```popo-browse\n{\"action\":\"scroll\",\"dy\":300}\n```";
             Poke.Key(input, Keys.Enter);
         });
         Assert.True(Ui.WaitFor(() => log.Text.Contains("滚动 300")), "no answer or action: " + Ui.Run(() => log.Text));
         var text = Ui.Run(() => log.Text);
-        Assert.Contains("【用户】\nscroll please", text);
+        Assert.Contains("【用户】\n我叫泡泡\nscroll please", text);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(text, "收到你的消息"));
         Assert.Contains("【当前页】", text);
         Assert.Contains("模式：fast", text);
         Assert.True(Ui.Run(() => Poke.Get<Panel>(f, "_askPanel").Visible));
