@@ -40,6 +40,8 @@ internal sealed class HostForm : Form
 
         var ball = new CheckBox { Text = "桌面悬浮球", AutoSize = true };
         ball.CheckedChanged += (_, _) => _pet.SetFloatBall(ball.Checked);
+        // The ball's own menu (隐藏 / 关闭) clears FloatPermanent; the box shows it when the window is next activated.
+        Activated += (_, _) => ball.Checked = _pet.FloatPermanent;
         var assist = new CheckBox { Text = "AI帮写", AutoSize = true };
         assist.CheckedChanged += (_, _) => _assist.Enabled = assist.Checked;
         flow.Controls.Add(ball);
