@@ -102,6 +102,7 @@ internal static class ApplyUpdate
             // Up to 80 attempts, each followed by an unlock and a 400 ms pause.
             for (int i = 0; i < 80; i++)
             {
+                bool moved = false;
                 try
                 {
                     if (File.Exists(inst))
@@ -115,6 +116,7 @@ internal static class ApplyUpdate
                             // A second failure here falls to the outer catch and the next attempt.
                             File.Move(inst, bak, true);
                         }
+                        moved = true;
                     }
                     File.Copy(self, inst, true);
                     copied = true;
@@ -124,6 +126,8 @@ internal static class ApplyUpdate
                 catch (Exception ex)
                 {
                     lastErr = ex;
+                    // The original goes back in place, over any partial copy, before the next attempt.
+                    if (moved) try { File.Move(bak, inst, true); } catch { }
                     TryUnlockInstall(inst, Log);
                     System.Threading.Thread.Sleep(400);
                 }

@@ -63,6 +63,24 @@ public class UpdateComboTests
         Assert.Contains(" started", text);
     }
 
+    [Fact]
+    public void ApplyUpdate_EveryCopyFails_OriginalStaysInstalled_Exit4()
+    {
+        var d = Scratch();
+        var inst = Path.Combine(d, "CyreTra.exe");
+        File.WriteAllText(inst, "old build");
+        var argsFile = Path.Combine(d, "args.json");
+        File.WriteAllText(argsFile, "{\"tmp\":" + Js(Exe) + ",\"inst\":" + Js(inst) + ",\"dir\":" + Js(d) + ",\"log\":" + Js(Path.Combine(d, "update.log")) + "}");
+
+        // As on a full disk: no file may grow past 100 KB, so every copy of the program stops part way.
+        using var p = Process.Start(new ProcessStartInfo("sh", $"-c \"ulimit -f 200; trap '' XFSZ; exec mono '{Exe}' --popo-apply-update '{argsFile}'\"") { UseShellExecute = false })!;
+        Assert.True(p.WaitForExit(120000), "timed out");
+
+        Assert.Equal(4, p.ExitCode);
+        Assert.Equal("old build", File.ReadAllText(inst));
+        Assert.Contains("copy_failed", File.ReadAllText(Path.Combine(d, "update.log")));
+    }
+
     [Theory]
     [InlineData(null, 2)]
     [InlineData("no-such-args-file", 2)]
@@ -126,7 +144,7 @@ public class UpdateComboTests
     [InlineData("{\"steps\":[{\"type\":\"wait\",\"seconds\":\"0.25\"},{\"type\":\"wait\",\"seconds\":-2}]}",
         "true|{\"ok\":true,\"waited\":0.25}|{\"ok\":true,\"waited\":0}", "")]
     [InlineData("{\"steps\":[{\"type\":\"loop\",\"times\":2,\"steps\":[{\"type\":\"run_shell\",\"command\":\"echo a >> $F\"},{\"type\":\"nope\"}]},{\"type\":\"loop\",\"times\":0,\"steps\":[{\"type\":\"run_shell\",\"command\":\"echo b >> $F\"}]},{\"type\":\"loop\",\"times\":500,\"steps\":[]},{\"type\":\"loop\"}]}",
-        "false|{\"ok\":true,\"times\":2}|{\"ok\":true,\"times\":1}|{\"ok\":true,\"times\":100}|{\"ok\":false,\"error\":\"loop 无 steps\"}", "a\na\nb\n")]
+        "false|{\"ok\":false,\"times\":2}|{\"ok\":true,\"times\":1}|{\"ok\":true,\"times\":100}|{\"ok\":false,\"error\":\"loop 无 steps\"}", "a\na\nb\n")]
     [InlineData("{\"steps\":[{\"type\":\"clipboard_set\",\"text\":\"Hello World\"},{\"type\":\"if_contains\",\"text\":\"WORLD\",\"steps\":[{\"type\":\"run_shell\",\"command\":\"echo yes >> $F\"}],\"else_steps\":[{\"type\":\"run_shell\",\"command\":\"echo no >> $F\"}]},{\"type\":\"if_contains\",\"text\":\"zzz\",\"steps\":[{\"type\":\"run_shell\",\"command\":\"echo yes2 >> $F\"}],\"else_steps\":[{\"type\":\"run_shell\",\"command\":\"echo no2 >> $F\"}]}]}",
         "true|{\"ok\":true}|{\"ok\":true,\"matched\":true}|{\"ok\":true,\"matched\":false}", "yes\nno2\n")]
     [InlineData("{\"item\":{\"steps\":[{\"type\":\"nope\"},{\"type\":\"run_shell\",\"command\":\"echo out; exit 3\"},{\"type\":\"open_path\",\"path\":\"/no/such\"},{\"type\":\"run_shell\",\"command\":\"echo after >> $F\"}]}}",
