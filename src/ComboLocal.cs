@@ -221,14 +221,15 @@ internal static class ComboLocal
         if (!st.TryGetProperty("steps", out steps) || steps.ValueKind != JsonValueKind.Array)
             return new { ok = false, error = "loop 无 steps" };
 
+        bool ok = true;
         for (int i = 0; i < times; i++)
         {
-            // Inner results are not inspected, so a loop reports ok whenever steps is an array.
+            // A failing inner step makes the loop fail, the same test RunId uses; later steps still run.
             foreach (var inner in steps.EnumerateArray())
-                RunStep(inner);
+                if (!JsonSerializer.Serialize(RunStep(inner)).Contains("\"ok\":true")) ok = false;
         }
 
-        return new { ok = true, times };
+        return new { ok, times };
     }
 
     private static object IfContains(JsonElement st)
@@ -248,13 +249,14 @@ internal static class ComboLocal
         // An empty or missing text always matches, since IndexOf("") returns 0, so "steps" runs.
         bool match = clip.IndexOf(needle, StringComparison.OrdinalIgnoreCase) >= 0;
         string key = match ? "steps" : "else_steps";
-        // Branch results are discarded; the step reports ok with only the match outcome.
+        // A failing branch step makes the step fail, as in a loop.
+        bool ok = true;
         if (st.TryGetProperty(key, out var branch) && branch.ValueKind == JsonValueKind.Array)
         {
             foreach (var inner in branch.EnumerateArray())
-                RunStep(inner);
+                if (!JsonSerializer.Serialize(RunStep(inner)).Contains("\"ok\":true")) ok = false;
         }
 
-        return new { ok = true, matched = match };
+        return new { ok, matched = match };
     }
 }
