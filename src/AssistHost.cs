@@ -148,10 +148,14 @@ internal sealed class AssistHost : IDisposable
       // If registration fails, the flag stays false, so the next enable tries again.
       if (RegisterHotKey(_bubble.Handle, HOTKEY_ID, MOD_CTRL | MOD_SHIFT, VK_SPACE))
         _hotkeyRegistered = true;
-      _bubble.HotkeyPressed += () => _ = OpenComposeAsync();
+      // One handler however often the feature is turned on.
+      _bubble.HotkeyPressed -= OnHotkeyPressed;
+      _bubble.HotkeyPressed += OnHotkeyPressed;
     }
     catch { /* 热键不可用不影响其他功能 */ }
   }
+
+  private void OnHotkeyPressed() => _ = OpenComposeAsync();
 
   private void UnregisterHotkey()
   {
@@ -447,7 +451,8 @@ internal sealed class AssistHost : IDisposable
           using var auto = new UIA3Automation();
           AutomationElement? focus = auto.FocusedElement();
 
-          if (focus != null && IsEditable(focus))
+          // The compose window itself holds the focus now, so only another program's box counts.
+          if (focus != null && focus.Properties.ProcessId.ValueOrDefault != Environment.ProcessId && IsEditable(focus))
           {
             drf = ReadValue(focus);
             ctx = CollectContextWith(auto, focus);
@@ -548,6 +553,20 @@ internal sealed class AssistHost : IDisposable
     var promptText = sb.ToString();
 
     var reqObj = new Dictionary<string, object?> { ["content"] = promptText, ["mode"] = "fast" };
+    // The window screenshot taken when too little text was read goes up and along as an attachment.
+    if (!string.IsNullOrEmpty(screenshotB64))
+    {
+      using var form = new MultipartFormDataContent();
+      var png = new ByteArrayContent(Convert.FromBase64String(screenshotB64));
+      png.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/png");
+      form.Add(png, "file", "screenshot.png");
+      using var up = await http.PostAsync(root + "/api/upload", form);
+      if (up.IsSuccessStatusCode)
+      {
+        using var upDoc = JsonDocument.Parse(await up.Content.ReadAsStringAsync());
+        reqObj["attachments"] = new[] { upDoc.RootElement.GetProperty("id").ToString() };
+      }
+    }
 
     using var content = new StringContent(
       JsonSerializer.Serialize(reqObj),

@@ -38,6 +38,7 @@ public class ComposeTests
             Assert.Contains("你是泡泡AI写作助手", reply);
             Assert.Contains("语气：客气礼貌。", reply);
             Assert.Contains("用户要求：约明天晚饭\n", reply);
+            Assert.Matches(@"screenshot\.png（\d+ 字节，image/png）", reply);   // the screenshot fallback went along
             Assert.DoesNotContain("内心草稿", reply);
         }
         finally { Ui.Run(() => host.Dispose()); Ui.CloseAll(); }
