@@ -311,7 +311,7 @@ internal static class FastChatClient
     var buf = new StringBuilder();
     // A blank line ends one SSE event, and lines are buffered until then. Cancellation seen
     // between lines ends the loop without throwing.
-    while (!reader.EndOfStream && !ct.IsCancellationRequested)
+    while (!ct.IsCancellationRequested)
     {
       var line = await reader.ReadLineAsync(ct).ConfigureAwait(false);
       if (line == null) break;
@@ -379,10 +379,10 @@ internal static class FastChatClient
         if (!string.IsNullOrEmpty(delta))
           onDelta(delta);
       }
-      catch
+      catch (JsonException)
       {
         // Non-JSON payloads pass through as plain text; text starting with '{' that fails to parse
-        // is dropped.
+        // is dropped. A failing onDelta is not caught here, so the caller sees it.
         if (data.Length > 0 && data[0] != '{')
           onDelta(data);
       }
@@ -397,10 +397,10 @@ internal static class FastChatClient
   static string? ExtractDelta(JsonElement root)
   {
     if (root.ValueKind != JsonValueKind.Object) return null;
-    var type = root.TryGetProperty("type", out var t) ? t.GetString() : null;
+    var type = root.TryGetProperty("type", out var t) && t.ValueKind == JsonValueKind.String ? t.GetString() : null;
     if (type == "error")
     {
-      var msg = root.TryGetProperty("detail", out var d) ? d.GetString() : root.TryGetProperty("message", out var m) ? m.GetString() : "出错了";
+      var msg = root.TryGetProperty("detail", out var d) ? d.ToString() : root.TryGetProperty("message", out var m) ? m.ToString() : "出错了";
       // Errors appear inline in the answer text instead of being thrown.
       return "\n（" + msg + "）";
     }
