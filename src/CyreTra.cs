@@ -215,9 +215,9 @@ static class OfficePreview
   static string PptxHtml(string path)
   {
     using var z = ZipFile.OpenRead(path);
-    // Names sort in ordinal order, so slide10.xml comes before slide2.xml; the first 30 in that
-    // order are kept.
-    var slides = z.Entries.Where(e => Regex.IsMatch(e.FullName, @"^ppt/slides/slide\d+\.xml$")).OrderBy(e => e.FullName).Take(30).ToList();
+    // Slides sort by the number in their name, so slide2.xml comes before slide10.xml; the first
+    // 30 are kept.
+    var slides = z.Entries.Where(e => Regex.IsMatch(e.FullName, @"^ppt/slides/slide\d+\.xml$")).OrderBy(e => int.Parse(Regex.Match(e.FullName, @"\d+").Value)).Take(30).ToList();
     if (slides.Count == 0) return Shell(Path.GetFileName(path), "<p>没有找到幻灯片。</p>");
     var sb = new StringBuilder();
     int idx = 0;
@@ -228,7 +228,7 @@ static class OfficePreview
       var doc = XDocument.Load(s);
       XNamespace a = "http://schemas.openxmlformats.org/drawingml/2006/main";
       var texts = doc.Descendants(a + "t").Select(t => t.Value).Where(t => t.Trim().Length > 0);
-      // The page number is the position in the sorted list, not the number in the file name.
+      // The page number is the position in the sorted list.
       sb.Append("<div class=slide><div class=sn>第 ").Append(idx).Append(" 页</div>");
       foreach (var t in texts) sb.Append("<p>").Append(Esc(t)).Append("</p>");
       sb.Append("</div>");

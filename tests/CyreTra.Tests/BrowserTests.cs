@@ -299,7 +299,7 @@ public class BrowserTests : IDisposable
     [InlineData(".docx", "<p>", 800, "<p>P799</p>")]
     [InlineData(".xlsx", "<td>", 80 * 24, "<td>S79</td>")]
     [InlineData(".csv", "<tr>", 200, "<td>a199</td><td>b199</td>")]
-    [InlineData(".pptx", "<div class=slide>", 30, "第 30 页")]
+    [InlineData(".pptx", "<div class=slide>", 30, "第 30 页</div><p>T29</p>")]
     [InlineData(".txt", "&lt;b&gt; &amp; &quot;q&quot;", 1, "<pre>")]
     [InlineData(".doc", "预览失败", 1, "系统打开")]
     [InlineData(".odt", "暂不支持该格式", 1, "<title>f.odt</title>")]
