@@ -170,7 +170,8 @@ internal sealed class BubbleImageViewerForm : Form
                 // The title is recovered by stripping the header prefix from the label, so this
                 // prefix must match the one written in SetImage and the constructor, or it appears
                 // twice.
-                this.BeginInvoke(() => SetImage(clone, _title.Text.Replace("🫧 泡泡图片查看器 · ", "")));
+                try { this.BeginInvoke(() => SetImage(clone, _title.Text.Replace("🫧 泡泡图片查看器 · ", ""))); }
+                catch { clone.Dispose(); throw; }
             }
             finally
             {
@@ -293,7 +294,10 @@ internal sealed class BubbleAppForm : Form
             // WebView2 可能未安装；显示错误提示
             try
             {
-                this.Controls.Add(new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, Text = "泡泡应用加载失败：\n" + e.Message, ForeColor = Color.FromArgb(12, 74, 110) });
+                var error = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, Text = "泡泡应用加载失败：\n" + e.Message, ForeColor = Color.FromArgb(12, 74, 110) };
+                this.Controls.Add(error);
+                // On top of the browser, which fills the same space.
+                error.BringToFront();
             }
             catch { }
         }

@@ -113,5 +113,16 @@ public class ViewerTests : IDisposable
         Assert.Contains("无法用系统打开：" + other, Warning("泡泡AI"));
         Ui.Run(() => Poke.Key(c, Keys.Escape));
         Assert.Equal([a, b], Ui.Open<BubbleAppForm>());
+
+        // WebView2 cannot start (its data folder cannot be made): the error shows over the browser.
+        var wv2 = Path.Combine(Service.DataDir, "bubble-app-wv2");
+        Directory.Delete(wv2, true);
+        File.WriteAllText(wv2, "");
+        try
+        {
+            var d = Show(json);
+            Assert.True(Ui.WaitFor(() => d.Controls[0] is Label l && l.Text.StartsWith("泡泡应用加载失败")));
+        }
+        finally { File.Delete(wv2); }
     }
 }
