@@ -850,10 +850,11 @@ internal sealed class BubbleBrowserForm : Form
         try { tab.Term?.Kill(true); } catch { }
         try { tab.Term?.Dispose(); } catch { }
         try { tab.Web?.Dispose(); } catch { }
+        try { tab.Page.Dispose(); } catch { }
         _tabs.Remove(tab);
         Control? chip = null;
         foreach (Control c in _tabsFlow.Controls) if (c.Tag == (object)tab) { chip = c; break; }
-        if (chip is not null) _tabsFlow.Controls.Remove(chip);
+        if (chip is not null) { _tabsFlow.Controls.Remove(chip); chip.Dispose(); }
 
         if (ReferenceEquals(_cur, tab))
         {
@@ -869,6 +870,7 @@ internal sealed class BubbleBrowserForm : Form
         if (LooksLikeLocal(url)) { OpenLocalPath(url); return; }
         tab.Kind = "web";
         tab.Address = url;
+        tab.LocalPath = null;
         tab.Title = HostOf(url) ?? "页面";
         RefreshTabTitles();
         SyncAddress();
@@ -892,7 +894,12 @@ internal sealed class BubbleBrowserForm : Form
         {
             if (_cur?.Kind == "new") _cur.Web?.CoreWebView2?.Navigate("http://popo-browser.appassets/newtab.html");
             else if (!string.IsNullOrEmpty(_cur?.LocalPath) && File.Exists(_cur.LocalPath))
+            {
+                // The file opens again in a new tab, which takes the place of this one.
+                var old = _cur;
                 OpenLocalPath(_cur.LocalPath);
+                CloseTab(old);
+            }
             else _cur?.Web?.CoreWebView2?.Reload();
         }
         catch { }
