@@ -355,6 +355,8 @@ internal sealed partial class DeskPetHost : IDisposable
             bool wasDrag = _dragging && _moved;
             _dragging = false;
             _pressed = false;
+            // Back to the hover spin, or to rest when the cursor has left.
+            _spinVel = _hover ? 3.2f : 0f;
             // A release without a drag opens the chat. The right button is left to the context
             // menu.
             if (!wasDrag)

@@ -47,12 +47,16 @@ internal sealed partial class DeskPetHost : IDisposable
                 // Handlers are attached before NavigateToString so the first navigation result and
                 // early page messages are not missed.
                 _web.CoreWebView2.WebMessageReceived += OnWebMessage;
+                var loaded = new TaskCompletionSource<bool>();
                 _web.CoreWebView2.NavigationCompleted += (_, e) =>
                 {
+                    loaded.TrySetResult(e.IsSuccess);
                     // Focus is scheduled only after the first successful navigation.
                     if (e.IsSuccess && !_didInitialFocus) ScheduleFocusOnce();
                 };
                 _web.CoreWebView2.NavigateToString(BuildHtml());
+                // The page's functions exist only once it has loaded.
+                await loaded.Task;
                 _ready = true;
                 // 在 Form 上恢复置顶状态
                 try { ApplyPinState(show: true); } catch { }
@@ -117,7 +121,10 @@ internal sealed partial class DeskPetHost : IDisposable
                 // The page may post plain text or a JSON value. Either way it must parse to an
                 // object with a string "type"; anything else throws into the outer catch, and the
                 // message is silently dropped.
-                using var doc = JsonDocument.Parse(e.TryGetWebMessageAsString() ?? e.WebMessageAsJson);
+                string? posted = null;
+                // TryGetWebMessageAsString throws when the page posted something other than a string.
+                try { posted = e.TryGetWebMessageAsString(); } catch (ArgumentException) { }
+                using var doc = JsonDocument.Parse(posted ?? e.WebMessageAsJson);
                 var root = doc.RootElement;
                 var type = root.TryGetProperty("type", out var t) ? t.GetString() : "";
                 if (type == "close") { Hide(); return; }

@@ -176,8 +176,9 @@ public class ChatTests : IDisposable
         var pet = Pet();
         var p = OpenChat(pet);
         Assert.True(Ui.Run(() => p.TopMost));
+        Assert.True(ChatKit.Wait(p, "hostPinState").GetBoolean());   // the page is told the state it opens with
         ChatKit.Post(p, """{"type":"pin","on":false}""");
-        Assert.False(ChatKit.Wait(p, "hostPinState").GetBoolean());
+        Assert.False(ChatKit.Wait(p, "hostPinState", 2).GetBoolean());
         Assert.False(Ui.Run(() => p.TopMost));
         Assert.Equal("0", File.ReadAllText(PinFile));
 
@@ -185,7 +186,7 @@ public class ChatTests : IDisposable
         p = OpenChat(Pet());
         Assert.False(Ui.Run(() => p.TopMost));
         ChatKit.Post(p, """{"type":"pin","on":"1"}""");
-        Assert.True(ChatKit.Wait(p, "hostPinState").GetBoolean());
+        Assert.True(ChatKit.Wait(p, "hostPinState", 2).GetBoolean());
         Assert.True(Ui.Run(() => p.TopMost));
         File.Delete(PinFile);
     }
@@ -285,8 +286,9 @@ public class ChatTests : IDisposable
         Assert.Equal(new Point(at.X - 40, at.Y), Ui.Run(() => ball.Location));
         Assert.Null(Ui.Run(() => Poke.Get<Form?>(ball, "_chat")));
 
-        // A click opens the side chat beside the ball, on its screen-centre side.
-        Ui.Run(() => { ChatKit.Mouse(ball, "OnMouseDown", 10, 10); ChatKit.Mouse(ball, "OnMouseUp", 11, 10); });
+        // A click opens the side chat beside the ball, on its screen-centre side; the ball under the cursor spins as on hover.
+        Ui.Run(() => { ChatKit.Mouse(ball, "OnMouseEnter", 10, 10); ChatKit.Mouse(ball, "OnMouseDown", 10, 10); ChatKit.Mouse(ball, "OnMouseUp", 11, 10); });
+        Assert.Equal(3.2f, Ui.Run(() => Poke.Get<float>(ball, "_spinVel")));
         var chat = Ui.Run(() => Poke.Get<Form>(ball, "_chat"));
         Assert.True(Ui.Run(() => chat.Visible));
         Assert.Equal(Ui.Run(() => ball.Left - chat.Width - 12), Ui.Run(() => chat.Left));
@@ -350,8 +352,8 @@ public class ChatTests : IDisposable
         Assert.Equal(1, dismissed);
         Assert.False(pet.Permanent);
 
-        var p = OpenChat(pet);
-        Ui.Run(() => pet.OpenPetChatPanel("seed text"));
+        Ui.Run(() => pet.OpenPetChatPanel("seed text"));   // given before the page has loaded, it is sent once it has
+        var p = Ui.Run(ChatKit.Popup);
         Assert.Equal("seed text", ChatKit.Wait(p, "hostSeed").GetString());
         var wa = Ui.Run(() => Screen.PrimaryScreen!.WorkingArea);
         Assert.Equal(Ui.Run(() => new Point(wa.Left + (wa.Width - p.Width) / 2, wa.Top + (wa.Height - p.Height) / 2)), Ui.Run(() => p.Location));
