@@ -222,7 +222,7 @@ box-shadow:inset 0 0 0 1px #e2e8f0;font:700 12px/1.35 system-ui}
   window.hostAttached = function(data){
     try{ if(typeof data==='string') data=JSON.parse(data); }catch(e){ return; }
     if(!data) return;
-    if(data.error){ append('sys', '上传失败：'+data.error); return; }
+    if(data.error){ pendingAtts = pendingAtts.filter(function(a){ return !(a.uploading && a.name===data.name); }); renderAtt(); append('sys', '上传失败：'+data.error); return; }
     if(data.id){
       const ix = pendingAtts.findIndex(function(a){ return a.uploading && a.name && data.name && a.name===data.name; });
       if(ix>=0) pendingAtts.splice(ix,1,data); else pendingAtts.push(data);
@@ -675,7 +675,7 @@ box-shadow:inset 0 0 0 1px #e2e8f0;font:700 12px/1.35 system-ui}
   if(inp){
     inp.addEventListener('keydown', e => {
       if(e.key==='Enter' && !e.shiftKey){ e.preventDefault(); doSend(); }
-      if(e.key==='Escape'){ e.preventDefault(); post({type:'close'}); }
+      if(e.key==='Escape' && !($('sideDraw') && $('sideDraw').classList.contains('on'))){ e.preventDefault(); e.stopPropagation(); post({type:'close'}); }
     });
     inp.addEventListener('pointerdown', ev => { ev.stopPropagation(); if(slot) slot.classList.add('is-glow-hot'); });
     inp.addEventListener('focus', () => { if(slot) slot.classList.add('is-glow-hot'); });

@@ -379,7 +379,7 @@ internal sealed partial class DeskPetHost : IDisposable
             catch (Exception ex)
             {
                 SideLog("upload ERROR " + ex.Message);
-                await EvalAsync("hostAttached(" + JsonSerializer.Serialize(new { error = ex.Message }) + ")");
+                await EvalAsync("hostAttached(" + JsonSerializer.Serialize(new { error = ex.Message, name }) + ")");
             }
         }
 

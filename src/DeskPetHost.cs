@@ -203,6 +203,7 @@ internal sealed partial class DeskPetHost : IDisposable
                     try { p.Kill(); } catch { }
                 }
                 try { p.WaitForExit(2000); } catch { }
+                p.Dispose();
             }
         }
         catch { }
