@@ -131,21 +131,25 @@ internal static class ComboLocal
         {
             var r = RunStep(st);
             log.Add(r);
-            try
-            {
-                // A step counts as ok only if its serialized form contains "ok":true, compact or
-                // spaced. Later steps still run after a failure.
-                string rs = JsonSerializer.Serialize(r);
-                if (!rs.Contains("\"ok\":true") && !rs.Contains("\"ok\": true"))
-                    allOk = false;
-            }
-            catch
-            {
-                allOk = false;
-            }
+            // Later steps still run after a failure.
+            if (!StepOk(r)) allOk = false;
         }
 
         return new { ok = allOk, id, results = log };
+    }
+
+    /// <summary>A step counts as ok only if its serialized form contains "ok":true, compact or spaced.</summary>
+    private static bool StepOk(object r)
+    {
+        try
+        {
+            string rs = JsonSerializer.Serialize(r);
+            return rs.Contains("\"ok\":true") || rs.Contains("\"ok\": true");
+        }
+        catch
+        {
+            return false;
+        }
     }
 
     /// <summary>单步执行。</summary>
@@ -224,9 +228,9 @@ internal static class ComboLocal
         bool ok = true;
         for (int i = 0; i < times; i++)
         {
-            // A failing inner step makes the loop fail, the same test RunId uses; later steps still run.
+            // A failing inner step makes the loop fail; later steps still run.
             foreach (var inner in steps.EnumerateArray())
-                if (!JsonSerializer.Serialize(RunStep(inner)).Contains("\"ok\":true")) ok = false;
+                if (!StepOk(RunStep(inner))) ok = false;
         }
 
         return new { ok, times };
@@ -254,7 +258,7 @@ internal static class ComboLocal
         if (st.TryGetProperty(key, out var branch) && branch.ValueKind == JsonValueKind.Array)
         {
             foreach (var inner in branch.EnumerateArray())
-                if (!JsonSerializer.Serialize(RunStep(inner)).Contains("\"ok\":true")) ok = false;
+                if (!StepOk(RunStep(inner))) ok = false;
         }
 
         return new { ok, matched = match };
