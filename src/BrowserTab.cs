@@ -1,11 +1,4 @@
 using System.Diagnostics;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
-using System.Text.Json;
-using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
 namespace CyreTra;

@@ -1,20 +1,3 @@
-using System.Diagnostics;
-using System.Drawing;
-using System.Drawing.Imaging;
-using System.Collections.Concurrent;
-using System.IO.Compression;
-using System.Speech.Synthesis;
-using System.Text.Json;
-using ICSharpCode.SharpZipLib.Tar;
-using System.Windows.Forms;
-using FlaUI.Core.AutomationElements;
-using FlaUI.UIA3;
-using MsWebView = Microsoft.Web.WebView2.WinForms.WebView2;
-using WVW = Microsoft.Web.WebView2.Core;
-using SysDebug = System.Diagnostics.Debug;
-using SysDrawingColor = System.Drawing.Color;
-using SysSize = System.Drawing.Size;
-
 namespace CyreTra;
 
 internal sealed partial class DeskPetHost : IDisposable

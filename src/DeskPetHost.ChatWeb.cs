@@ -1,17 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Imaging;
-using System.IO;
-using System.Net.Http.Headers;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
-using System.Threading.Tasks;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using WinFormsForm = System.Windows.Forms.Form;
-using WinFormsHorizontalAlignment = System.Windows.Forms.HorizontalAlignment;
 using WinFormsLabel = System.Windows.Forms.Label;
 
 namespace CyreTra;

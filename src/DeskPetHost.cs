@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
 namespace CyreTra;
