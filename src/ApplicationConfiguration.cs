@@ -5,7 +5,7 @@ internal static class ApplicationConfiguration
     /// </summary>
     public static void Initialize()
     {
-        global::System.Windows.Forms.Application.EnableVisualStyles();
-        global::System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
     }
 }

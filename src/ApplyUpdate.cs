@@ -78,7 +78,7 @@ internal static class ApplyUpdate
                         if (proc.HasExited) break;
                     }
                     catch (ArgumentException) { break; }
-                    System.Threading.Thread.Sleep(500);
+                    Thread.Sleep(500);
                 }
                 try
                 {
@@ -90,9 +90,9 @@ internal static class ApplyUpdate
             }
 
             // These pauses give handles time to be released after a kill.
-            System.Threading.Thread.Sleep(500);
+            Thread.Sleep(500);
             TryUnlockInstall(inst, Log);
-            System.Threading.Thread.Sleep(400);
+            Thread.Sleep(400);
 
             Directory.CreateDirectory(dir);
             bool copied = false; Exception? lastErr = null;
@@ -112,7 +112,7 @@ internal static class ApplyUpdate
                         catch
                         {
                             TryUnlockInstall(inst, Log);
-                            System.Threading.Thread.Sleep(400);
+                            Thread.Sleep(400);
                             // A second failure here falls to the outer catch and the next attempt.
                             File.Move(inst, bak, true);
                         }
@@ -129,7 +129,7 @@ internal static class ApplyUpdate
                     // The original goes back in place, over any partial copy, before the next attempt.
                     if (moved) try { File.Move(bak, inst, true); } catch { }
                     TryUnlockInstall(inst, Log);
-                    System.Threading.Thread.Sleep(400);
+                    Thread.Sleep(400);
                 }
             }
             if (!copied)

@@ -19,9 +19,9 @@ namespace CyreTra;
 /// </summary>
 internal sealed class AssistHost : IDisposable
 {
-    private readonly System.Func<string> _apiRoot;
-    private readonly System.Func<string> _cookie;
-    private readonly System.Func<Task>? _refreshCookie;
+    private readonly Func<string> _apiRoot;
+    private readonly Func<string> _cookie;
+    private readonly Func<Task>? _refreshCookie;
     private readonly BubbleForm _bubble;
     private readonly ComposeForm _compose;
   private readonly UIA3Automation _auto = new();
@@ -296,7 +296,7 @@ internal sealed class AssistHost : IDisposable
     }
   }
 
-  private static Rectangle ToFormsRect(System.Drawing.Rectangle rect)
+  private static Rectangle ToFormsRect(Rectangle rect)
   {
     return new Rectangle(rect.X, rect.Y, rect.Width, rect.Height);
   }
@@ -433,7 +433,7 @@ internal sealed class AssistHost : IDisposable
 
     try
     {
-      var page = await System.Threading.Tasks.Task.Run(() =>
+      var page = await Task.Run(() =>
       {
         string ctx = "", drf = "", src = "uia";
         string? shot = null;

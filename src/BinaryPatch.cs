@@ -1,3 +1,5 @@
+using ICSharpCode.SharpZipLib.BZip2;
+
 namespace CyreTra;
 
 /// <summary>bsdiff / BSDIFF40（压缩段用 SharpZipLib：BZip2InputStream）。</summary>
@@ -37,9 +39,9 @@ internal static class BinaryPatch
     var extraBlob = new byte[checked((int)(patchFile.Length - patchFile.Position))];
     ReadExact(patchFile, extraBlob, 0, extraBlob.Length);
 
-    using var ctrl = new ICSharpCode.SharpZipLib.BZip2.BZip2InputStream(new MemoryStream(ctrlBlob));
-    using var diff = new ICSharpCode.SharpZipLib.BZip2.BZip2InputStream(new MemoryStream(diffBlob));
-    using var extra = new ICSharpCode.SharpZipLib.BZip2.BZip2InputStream(new MemoryStream(extraBlob));
+    using var ctrl = new BZip2InputStream(new MemoryStream(ctrlBlob));
+    using var diff = new BZip2InputStream(new MemoryStream(diffBlob));
+    using var extra = new BZip2InputStream(new MemoryStream(extraBlob));
 
     // The old and new files are held whole in memory, and newFile receives nothing until every
     // triple has been applied.

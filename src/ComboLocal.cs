@@ -52,9 +52,9 @@ internal static class ComboLocal
             // 非交互：托盘气泡提示
             try
             {
-                using var tip = new System.Windows.Forms.NotifyIcon
+                using var tip = new NotifyIcon
                 {
-                    Icon = System.Drawing.SystemIcons.Information,
+                    Icon = SystemIcons.Information,
                     Visible = true,
                     Text = "泡泡AI",
                 };
@@ -79,11 +79,11 @@ internal static class ComboLocal
         {
             try
             {
-                System.Windows.Forms.MessageBox.Show(
+                MessageBox.Show(
                     "命令组合运行失败：\n" + ex.Message,
                     "泡泡AI",
-                    System.Windows.Forms.MessageBoxButtons.OK,
-                    System.Windows.Forms.MessageBoxIcon.Warning);
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Warning);
             }
             catch { }
 

@@ -15,7 +15,7 @@ internal sealed class ComposeForm : Form
   private readonly Button _modeDoc;
   private readonly FlowLayoutPanel _chips;
   private int _thinkDots;
-  private System.Threading.Tasks.TaskCompletionSource<bool>? _waitUser;
+  private TaskCompletionSource<bool>? _waitUser;
 
   [System.Runtime.InteropServices.DllImport("user32.dll")]
   private static extern bool ReleaseCapture();
@@ -485,11 +485,11 @@ internal sealed class ComposeForm : Form
   /// asynchronously, so the awaiting code does not run inside the click handler that completes the
   /// wait.
   /// </summary>
-  public System.Threading.Tasks.Task<bool> WaitForUserAsync()
+  public Task<bool> WaitForUserAsync()
   {
     _waitUser?.TrySetResult(false);
-    _waitUser = new System.Threading.Tasks.TaskCompletionSource<bool>(
-      System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
+    _waitUser = new TaskCompletionSource<bool>(
+      TaskCreationOptions.RunContinuationsAsynchronously);
     return _waitUser.Task;
   }
 

@@ -264,12 +264,12 @@ internal static class FastChatClient
   {
     var h = new HttpClient(new HttpClientHandler
     {
-      AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
+      AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
       AllowAutoRedirect = true,
     });
     // There is no overall timeout because a streamed answer can run for any length of time; only
     // ct stops it.
-    h.Timeout = System.Threading.Timeout.InfiniteTimeSpan;
+    h.Timeout = Timeout.InfiniteTimeSpan;
     return h;
   }
 

@@ -1,14 +1,12 @@
 using System.Text;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
-using WinFormsForm = System.Windows.Forms.Form;
-using WinFormsLabel = System.Windows.Forms.Label;
 
 namespace CyreTra;
 
 internal sealed partial class DeskPetHost : IDisposable
 {
-    private sealed partial class ChatPopup : WinFormsForm
+    private sealed partial class ChatPopup : Form
     {
         private async Task InitWebAsync()
         {
@@ -81,19 +79,19 @@ internal sealed partial class DeskPetHost : IDisposable
                     // Fallback UI: the browser view is removed, and _ready is still set so callers
                     // treat the popup as usable.
                     Controls.Clear();
-                    var close = new System.Windows.Forms.Button { Text = "×", Width = 32, Height = 32, Location = new Point(Width - 44, 8), FlatStyle = System.Windows.Forms.FlatStyle.Flat };
+                    var close = new Button { Text = "×", Width = 32, Height = 32, Location = new Point(Width - 44, 8), FlatStyle = FlatStyle.Flat };
                     close.Click += (_, _) => Hide();
-                    var box = new System.Windows.Forms.TextBox { Multiline = true, Location = new Point(12, 80), Size = new Size(Math.Max(80, Width - 24), 80) };
-                    var send = new System.Windows.Forms.Button { Text = "发送", Location = new Point(12, 168), Size = new Size(80, 36) };
+                    var box = new TextBox { Multiline = true, Location = new Point(12, 80), Size = new Size(Math.Max(80, Width - 24), 80) };
+                    var send = new Button { Text = "发送", Location = new Point(12, 168), Size = new Size(80, 36) };
                     send.Click += async (_, _) =>
                     {
                         var q = box.Text;
                         box.Text = "";
                         // The fallback box always asks in "fast" mode, whatever _mode holds.
                         var ans = await ChatAsync(q, "fast");
-                        System.Windows.Forms.MessageBox.Show(this, ans, "泡泡旁聊");
+                        MessageBox.Show(this, ans, "泡泡旁聊");
                     };
-                    var lbl = new WinFormsLabel { Dock = System.Windows.Forms.DockStyle.Top, Height = 72, TextAlign = System.Drawing.ContentAlignment.MiddleCenter, Text = "旁聊页面加载失败，已用备用输入：" + ex.Message, ForeColor = Color.FromArgb(12, 74, 110) };
+                    var lbl = new Label { Dock = DockStyle.Top, Height = 72, TextAlign = ContentAlignment.MiddleCenter, Text = "旁聊页面加载失败，已用备用输入：" + ex.Message, ForeColor = Color.FromArgb(12, 74, 110) };
                     Controls.Add(send);
                     Controls.Add(box);
                     Controls.Add(close);

@@ -587,7 +587,7 @@ internal sealed partial class DeskPetHost : IDisposable
         public static bool IsAnyOpen { get; private set; }
         private readonly Func<string?> _apiRoot;
         private readonly Func<string?> _cookie;
-        private readonly WebView2 _web = new() { DefaultBackgroundColor = System.Drawing.Color.FromArgb(255, 240, 249, 255) };
+        private readonly WebView2 _web = new() { DefaultBackgroundColor = Color.FromArgb(255, 240, 249, 255) };
 
         private bool _ready;
         private string? _pendingSeed;

@@ -327,7 +327,7 @@ internal sealed partial class DeskPetHost : IDisposable
                 _web.CoreWebView2.SetVirtualHostNameToFolderMapping(
                     LocalPetHostName,
                     folder,
-                    Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.Allow);
+                    CoreWebView2HostResourceAccessKind.Allow);
                 // Success needs both the mapping and the host page. Returning false makes the
                 // caller load the page from file instead.
                 return File.Exists(Path.Combine(folder, "popo-desk-host.html"));
