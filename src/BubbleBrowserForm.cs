@@ -852,7 +852,7 @@ internal sealed class BubbleBrowserForm : Form
         try { tab.Page.Dispose(); } catch { }
         _tabs.Remove(tab);
         Control? chip = null;
-        foreach (Control c in _tabsFlow.Controls) if (c.Tag == (object)tab) { chip = c; break; }
+        foreach (Control c in _tabsFlow.Controls) if (c.Tag == tab) { chip = c; break; }
         if (chip is not null) { _tabsFlow.Controls.Remove(chip); chip.Dispose(); }
 
         if (ReferenceEquals(_cur, tab))

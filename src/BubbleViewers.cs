@@ -132,7 +132,6 @@ internal sealed class BubbleImageViewerForm : Form
         f.Show();
         // Not awaited: the window appears empty first, and LoadAsync reports its own errors.
         _ = f.LoadAsync(urlOrPath, downloader);
-        return;
     }
 
     private async Task LoadAsync(string urlOrPath, Func<Task<(byte[]? data, string? err)>>? downloader)

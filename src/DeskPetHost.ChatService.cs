@@ -70,22 +70,22 @@ internal sealed partial class DeskPetHost : IDisposable
 		{
 			try
 			{
-				string raw = await ApiAsync(HttpMethod.Get, "/api/chats", null);
-				using JsonDocument doc = JsonDocument.Parse(string.IsNullOrWhiteSpace(raw) ? "{}" : raw, default(JsonDocumentOptions));
+				string raw = await ApiAsync(HttpMethod.Get, "/api/chats");
+				using JsonDocument doc = JsonDocument.Parse(string.IsNullOrWhiteSpace(raw) ? "{}" : raw);
 				object chats = Array.Empty<object>();
 				if (doc.RootElement.TryGetProperty("chats", out JsonElement el))
 				{
 					// Deserializing to object yields a JsonElement, so the chats array goes to the
 					// page as it was received.
-					chats = JsonSerializer.Deserialize<object>(el.GetRawText(), (JsonSerializerOptions)null) ?? Array.Empty<object>();
+					chats = JsonSerializer.Deserialize<object>(el.GetRawText()) ?? Array.Empty<object>();
 				}
-				await EvalAsync("hostChats(" + JsonSerializer.Serialize(new { chats, current = _chatId }, (JsonSerializerOptions)null) + ")");
+				await EvalAsync("hostChats(" + JsonSerializer.Serialize(new { chats, current = _chatId }) + ")");
 			}
 			catch (Exception ex)
 			{
 				// On any failure the page still gets a list, an empty one, with the error text
 				// beside it.
-				await EvalAsync("hostChats(" + JsonSerializer.Serialize(new { chats = Array.Empty<object>(), current = _chatId, error = ex.Message }, (JsonSerializerOptions)null) + ")");
+				await EvalAsync("hostChats(" + JsonSerializer.Serialize(new { chats = Array.Empty<object>(), current = _chatId, error = ex.Message }) + ")");
 			}
 		}
 
@@ -98,8 +98,8 @@ internal sealed partial class DeskPetHost : IDisposable
 			}
 			try
 			{
-				string raw = await ApiAsync(HttpMethod.Get, "/api/chats/" + Uri.EscapeDataString(id), null);
-				using JsonDocument doc = JsonDocument.Parse(raw, default(JsonDocumentOptions));
+				string raw = await ApiAsync(HttpMethod.Get, "/api/chats/" + Uri.EscapeDataString(id));
+				using JsonDocument doc = JsonDocument.Parse(raw);
 				if (doc.RootElement.TryGetProperty("chat", out JsonElement chat) && chat.TryGetProperty("id", out JsonElement idEl))
 				{
 					string s = idEl.GetString();
@@ -122,7 +122,7 @@ internal sealed partial class DeskPetHost : IDisposable
 			}
 			catch (Exception ex)
 			{
-				await EvalAsync("hostOpenChat(" + JsonSerializer.Serialize(new { chat = new { id = id, title = ex.Message, messages = Array.Empty<object>() } }, (JsonSerializerOptions)null) + ")");
+				await EvalAsync("hostOpenChat(" + JsonSerializer.Serialize(new { chat = new { id = id, title = ex.Message, messages = Array.Empty<object>() } }) + ")");
 			}
 		}
 
@@ -131,7 +131,7 @@ internal sealed partial class DeskPetHost : IDisposable
 			try
 			{
 				string raw = await ApiAsync(HttpMethod.Post, "/api/chats", new Dictionary<string, object>());
-				using JsonDocument doc = JsonDocument.Parse(raw, default(JsonDocumentOptions));
+				using JsonDocument doc = JsonDocument.Parse(raw);
 				string id = null;
 				// A top-level id wins; a nested chat.id is used only when the top-level one is
 				// missing or blank.
@@ -145,14 +145,14 @@ internal sealed partial class DeskPetHost : IDisposable
 				}
 				// A blank id means no current chat; the page then receives "" as the id.
 				_chatId = (string.IsNullOrWhiteSpace(id) ? null : id);
-				string j = JsonSerializer.Serialize(new { chat = new { id = _chatId ?? "", title = "新对话", messages = Array.Empty<object>() } }, (JsonSerializerOptions)null);
+				string j = JsonSerializer.Serialize(new { chat = new { id = _chatId ?? "", title = "新对话", messages = Array.Empty<object>() } });
 				await EvalAsync("hostOpenChat(" + j + ")");
 				await ListChatsAsync();
 			}
 			catch (Exception ex)
 			{
 				_chatId = null;
-				await EvalAsync("hostOpenChat(" + JsonSerializer.Serialize(new { chat = new { id = "", title = ex.Message, messages = Array.Empty<object>() } }, (JsonSerializerOptions)null) + ")");
+				await EvalAsync("hostOpenChat(" + JsonSerializer.Serialize(new { chat = new { id = "", title = ex.Message, messages = Array.Empty<object>() } }) + ")");
 			}
 		}
 
@@ -188,7 +188,7 @@ internal sealed partial class DeskPetHost : IDisposable
 			}
 			try
 			{
-				await ApiAsync(HttpMethod.Delete, "/api/chats/" + Uri.EscapeDataString(id), null);
+				await ApiAsync(HttpMethod.Delete, "/api/chats/" + Uri.EscapeDataString(id));
 				// Only deleting the current chat clears it and asks the page to start a new one.
 				if (string.Equals(_chatId, id, StringComparison.Ordinal))
 				{
@@ -253,7 +253,7 @@ internal sealed partial class DeskPetHost : IDisposable
 							string raw = await resp.Content.ReadAsStringAsync();
 							try
 							{
-								using JsonDocument doc = JsonDocument.Parse(raw, default(JsonDocumentOptions));
+								using JsonDocument doc = JsonDocument.Parse(raw);
 								if (doc.RootElement.TryGetProperty("url", out JsonElement u))
 								{
 									string s = u.GetString();

@@ -125,7 +125,7 @@ internal sealed partial class DeskPetHost : IDisposable
                                     if (dist < bestDist)
                                     {
                                         bestDist = dist;
-                                        bestRect = new Rectangle(br.X, br.Y, br.Width, br.Height);
+                                        bestRect = br;
                                     }
                                 }
                                 break;
