@@ -43,57 +43,57 @@ internal sealed class AssistHost : IDisposable
     /// The dedupe key is only the first 220 characters. Two long lines that share those characters
     /// count as duplicates, and the later one is dropped even if the rest differs.
     /// </summary>
-    private static bool TryAddLine(string? raw, int maxLen, ref LineSink a) { string t = (raw ?? "").Trim(); if (t.Length < 1) return false; if (t.Length > maxLen) t = t[..maxLen]; if (IsNoiseText(t)) return false; string k = t.Length > 220 ? t[..220] : t; if (!a.seenKeys.Add(k)) return false; a.lines.Add(t); return true; }
+    private static bool TryAddLine(string? raw, int maxLen, ref LineSink sink) { string t = (raw ?? "").Trim(); if (t.Length < 1) return false; if (t.Length > maxLen) t = t[..maxLen]; if (IsNoiseText(t)) return false; string k = t.Length > 220 ? t[..220] : t; if (!sink.seenKeys.Add(k)) return false; sink.lines.Add(t); return true; }
     /// <summary>
     /// Recursion accepts depth up to 8, but children are only expanded below depth 4. Descent
     /// follows only text-bearing or container control types and stops adding children at 720 lines.
     /// A failure on one node skips only that node.
     /// </summary>
-    private static void CollectNode(AutomationElement? n, int depth, ref LineSink a) { if (n == null || depth > 8) return; try { TryAddLine(n.Name, 6000, ref a); if (n.Patterns.Value.IsSupported) { try { TryAddLine((string)n.Patterns.Value.Pattern.Value, 6000, ref a); } catch { } } if (n.Patterns.Text.IsSupported) { try { TryAddLine(n.Patterns.Text.PatternOrDefault?.DocumentRange?.GetText(16000), 16000, ref a); } catch { } } if (depth < 4) { try { foreach (var kid in n.FindAllChildren()) { if (a.lines.Count >= 720) return; var ct0 = kid.ControlType; if (ct0 != ControlType.Text && ct0 != ControlType.Button && ct0 != ControlType.Group && ct0 != ControlType.Custom && ct0 != ControlType.Pane && ct0 != ControlType.ListItem && ct0 != ControlType.Document) continue; CollectNode(kid, depth + 1, ref a); } } catch { } } } catch { } }
+    private static void CollectNode(AutomationElement? n, int depth, ref LineSink sink) { if (n == null || depth > 8) return; try { TryAddLine(n.Name, 6000, ref sink); if (n.Patterns.Value.IsSupported) { try { TryAddLine((string)n.Patterns.Value.Pattern.Value, 6000, ref sink); } catch { } } if (n.Patterns.Text.IsSupported) { try { TryAddLine(n.Patterns.Text.PatternOrDefault?.DocumentRange?.GetText(16000), 16000, ref sink); } catch { } } if (depth < 4) { try { foreach (var kid in n.FindAllChildren()) { if (sink.lines.Count >= 720) return; var ct = kid.ControlType; if (ct != ControlType.Text && ct != ControlType.Button && ct != ControlType.Group && ct != ControlType.Custom && ct != ControlType.Pane && ct != ControlType.ListItem && ct != ControlType.Document) continue; CollectNode(kid, depth + 1, ref sink); } } catch { } } } catch { } }
     /// <summary>
     /// If there are no direct ListItem children, all descendant ListItems are used. A deep pass
     /// reads each item fully and then every Text descendant. A shallow pass reads only the item
     /// name and its direct Text children.
     /// </summary>
-    private static void CollectListItems(AutomationElement list, bool deep, ref LineSink a, ref ScanState b) { try { AutomationElement[] items = list.FindAllChildren(b.cf.ByControlType(ControlType.ListItem)); if (items == null || items.Length == 0) items = list.FindAllDescendants(b.cf.ByControlType(ControlType.ListItem)); foreach (var it in items) { if (deep) { CollectNode(it, 0, ref a); } else { TryAddLine(it.Name, 6000, ref a); try { foreach (var sub in it.FindAllChildren(b.cf.ByControlType(ControlType.Text))) { TryAddLine(sub.Name, 6000, ref a); if (a.lines.Count >= 720) break; } } catch { } } if (a.lines.Count >= 720) break; } } catch { } if (!deep) return; try { foreach (var dt in list.FindAllDescendants(b.cf.ByControlType(ControlType.Text))) { TryAddLine(dt.Name, 6000, ref a); if (a.lines.Count >= 720) break; } } catch { } }
+    private static void CollectListItems(AutomationElement list, bool deep, ref LineSink sink, ref ScanState state) { try { AutomationElement[] items = list.FindAllChildren(state.cf.ByControlType(ControlType.ListItem)); if (items == null || items.Length == 0) items = list.FindAllDescendants(state.cf.ByControlType(ControlType.ListItem)); foreach (var it in items) { if (deep) { CollectNode(it, 0, ref sink); } else { TryAddLine(it.Name, 6000, ref sink); try { foreach (var sub in it.FindAllChildren(state.cf.ByControlType(ControlType.Text))) { TryAddLine(sub.Name, 6000, ref sink); if (sink.lines.Count >= 720) break; } } catch { } } if (sink.lines.Count >= 720) break; } } catch { } if (!deep) return; try { foreach (var dt in list.FindAllDescendants(state.cf.ByControlType(ControlType.Text))) { TryAddLine(dt.Name, 6000, ref sink); if (sink.lines.Count >= 720) break; } } catch { } }
     /// <summary>
     /// At most 12 items are sampled. A list counts as a session list only with at least 4 items, of
     /// which at least half look like unread counters, mute markers or 11-digit numbers. For
     /// example, 3 junk items out of 6 is enough. A null list throws inside the try and ends with n
     /// = 0, which gives false.
     /// </summary>
-    private static bool LooksLikeSessionList(AutomationElement? list, ref ScanState a) { int junk = 0, n = 0; try { foreach (var kid in list.FindAllChildren(a.cf.ByControlType(ControlType.ListItem))) { n++; string nm = (kid.Name ?? "").Trim(); if (nm.Contains("[") && nm.Contains("条]")) junk++; else if (nm.Contains("消息免打扰")) junk++; else if (System.Text.RegularExpressions.Regex.IsMatch(nm, "\\d{11}")) junk++; if (n >= 12) break; } } catch { } return n >= 4 && junk * 2 >= n; }
+    private static bool LooksLikeSessionList(AutomationElement? list, ref ScanState state) { int junk = 0, n = 0; try { foreach (var kid in list.FindAllChildren(state.cf.ByControlType(ControlType.ListItem))) { n++; string nm = (kid.Name ?? "").Trim(); if (nm.Contains("[") && nm.Contains("条]")) junk++; else if (nm.Contains("消息免打扰")) junk++; else if (System.Text.RegularExpressions.Regex.IsMatch(nm, "\\d{11}")) junk++; if (n >= 12) break; } } catch { } return n >= 4 && junk * 2 >= n; }
     /// <summary>
     /// A list whose name contains the message keyword wins outright, and session lists lose
     /// outright. Otherwise the score is area/1000, plus 50000 when the list ends above the edit
     /// box, plus 20 per px of horizontal overlap, minus 5 per px of centre offset. Example:
     /// 600x800, 500 px overlap, 20 px offset gives 480 + 50000 + 10000 - 100 = 60380.
     /// </summary>
-    private static double ScoreMessageList(AutomationElement? list, ref ScanState a) { try { var nm = (list.Name ?? "").Trim(); if (nm == "消息" || nm.Contains("消息")) return 1e6; if (LooksLikeSessionList(list, ref a)) return -1e6; Rectangle r = ToFormsRect(list.BoundingRectangle); if (r.Width < 80 || r.Height < 80) return -1000; double s = r.Width * r.Height / 1000.0; if (!a.editRect.IsEmpty) { if (r.Bottom <= a.editRect.Top + 40) s += 50000; int ov = Math.Max(0, Math.Min(r.Right, a.editRect.Right) - Math.Max(r.Left, a.editRect.Left)); s += ov * 20.0; if (r.Right < a.editRect.Left - 30) s -= 80000; int dx = Math.Abs((r.Left + r.Right) / 2 - (a.editRect.Left + a.editRect.Right) / 2); s -= dx * 5.0; } return s; } catch { return -1; } }
+    private static double ScoreMessageList(AutomationElement? list, ref ScanState state) { try { var nm = (list.Name ?? "").Trim(); if (nm == "消息" || nm.Contains("消息")) return 1e6; if (LooksLikeSessionList(list, ref state)) return -1e6; Rectangle r = ToFormsRect(list.BoundingRectangle); if (r.Width < 80 || r.Height < 80) return -1000; double s = r.Width * r.Height / 1000.0; if (!state.editRect.IsEmpty) { if (r.Bottom <= state.editRect.Top + 40) s += 50000; int ov = Math.Max(0, Math.Min(r.Right, state.editRect.Right) - Math.Max(r.Left, state.editRect.Left)); s += ov * 20.0; if (r.Right < state.editRect.Left - 30) s -= 80000; int dx = Math.Abs((r.Left + r.Right) / 2 - (state.editRect.Left + state.editRect.Right) / 2); s -= dx * 5.0; } return s; } catch { return -1; } }
     /// <summary>
     /// Only a positive best score is accepted, so when every list scores zero or less there is no
     /// message list.
     /// </summary>
-    private static AutomationElement? FindMessageList(ref ScanState a) { AutomationElement? best = null; double bestScore = double.MinValue; try { foreach (var l in a.win.FindAllDescendants(a.cf.ByControlType(ControlType.List))) { double s = ScoreMessageList(l, ref a); if (s > bestScore) { bestScore = s; best = l; } } } catch { } return bestScore > 0 ? best : null; }
+    private static AutomationElement? FindMessageList(ref ScanState state) { AutomationElement? best = null; double bestScore = double.MinValue; try { foreach (var l in state.win.FindAllDescendants(state.cf.ByControlType(ControlType.List))) { double s = ScoreMessageList(l, ref state); if (s > bestScore) { bestScore = s; best = l; } } } catch { } return bestScore > 0 ? best : null; }
     /// <summary>
     /// When no usable list exists, the region above the edit box is used instead. Its height is the
     /// larger of 280 and 8 times the edit height, and it is clamped inside the window. Example: an
     /// edit box with top 900 and height 40 gives a top of 580 and a bottom of 896.
     /// </summary>
-    private static Rectangle ResolveViewportRect(AutomationElement? list, ref ScanState a) { try { if (list != null) { Rectangle lr = ToFormsRect(list.BoundingRectangle); if (lr.Width >= 80 && lr.Height >= 80) return lr; } } catch { } if (!a.editRect.IsEmpty) { try { Rectangle wr = ToFormsRect(a.win.BoundingRectangle); int top = Math.Max(wr.Top + 40, a.editRect.Top - Math.Max(280, a.editRect.Height * 8)); return Rectangle.FromLTRB(Math.Max(wr.Left + 8, a.editRect.Left - 20), top, Math.Min(wr.Right - 8, a.editRect.Right + 20), a.editRect.Top - 4); } catch { } } return Rectangle.Empty; }
+    private static Rectangle ResolveViewportRect(AutomationElement? list, ref ScanState state) { try { if (list != null) { Rectangle lr = ToFormsRect(list.BoundingRectangle); if (lr.Width >= 80 && lr.Height >= 80) return lr; } } catch { } if (!state.editRect.IsEmpty) { try { Rectangle wr = ToFormsRect(state.win.BoundingRectangle); int top = Math.Max(wr.Top + 40, state.editRect.Top - Math.Max(280, state.editRect.Height * 8)); return Rectangle.FromLTRB(Math.Max(wr.Left + 8, state.editRect.Left - 20), top, Math.Min(wr.Right - 8, state.editRect.Right + 20), state.editRect.Top - 4); } catch { } } return Rectangle.Empty; }
     /// <summary>
     /// The cursor position is saved only while none is held. Repeated parked scrolls therefore keep
     /// the user's original position until RestoreCursor runs. Each notch sends a wheel delta of
     /// 360, three standard 120 steps. The pointer sits at mid-width, one third down, and at least
     /// 48 px below the top.
     /// </summary>
-    private static void WheelScroll(Rectangle r, int notches, bool up, bool focusClick, bool parkCursor, ref ScanState a) { if (r.IsEmpty || r.Width < 40 || r.Height < 40 || notches <= 0) return; try { if (!a.savedCursor.HasValue) { POINT o; try { GetCursorPos(out o); } catch { o = default; } a.savedCursor = o; } int x = r.Left + r.Width / 2; int y = r.Top + Math.Max(48, r.Height / 3); SetCursorPos(x, y); if (focusClick) { mouse_event(0x0002, 0, 0, 0, UIntPtr.Zero); mouse_event(0x0004, 0, 0, 0, UIntPtr.Zero); Thread.Sleep(12); } int amt = up ? 360 : -360; for (int i = 0; i < notches; i++) mouse_event(0x0800, 0, 0, unchecked((uint)amt), UIntPtr.Zero); if (!parkCursor && a.savedCursor.HasValue) { POINT o = a.savedCursor.Value; try { SetCursorPos(o.X, o.Y); } catch { } a.savedCursor = null; } } catch { } }
-    private static void RestoreCursor(ref ScanState a) { if (a.savedCursor.HasValue) { POINT o = a.savedCursor.Value; try { SetCursorPos(o.X, o.Y); } catch { } a.savedCursor = null; } }
+    private static void WheelScroll(Rectangle r, int notches, bool up, bool focusClick, bool parkCursor, ref ScanState state) { if (r.IsEmpty || r.Width < 40 || r.Height < 40 || notches <= 0) return; try { if (!state.savedCursor.HasValue) { POINT o; try { GetCursorPos(out o); } catch { o = default; } state.savedCursor = o; } int x = r.Left + r.Width / 2; int y = r.Top + Math.Max(48, r.Height / 3); SetCursorPos(x, y); if (focusClick) { mouse_event(0x0002, 0, 0, 0, UIntPtr.Zero); mouse_event(0x0004, 0, 0, 0, UIntPtr.Zero); Thread.Sleep(12); } int amt = up ? 360 : -360; for (int i = 0; i < notches; i++) mouse_event(0x0800, 0, 0, unchecked((uint)amt), UIntPtr.Zero); if (!parkCursor && state.savedCursor.HasValue) { POINT o = state.savedCursor.Value; try { SetCursorPos(o.X, o.Y); } catch { } state.savedCursor = null; } } catch { } }
+    private static void RestoreCursor(ref ScanState state) { if (state.savedCursor.HasValue) { POINT o = state.savedCursor.Value; try { SetCursorPos(o.X, o.Y); } catch { } state.savedCursor = null; } }
     /// <summary>
     /// When a message list is known, only that list is swept, shallowly. Otherwise every list that
     /// is not a session list is swept.
     /// </summary>
-    private static void SweepLists(ref LineSink a, ref ScanState b) { if (b.msgList != null) { CollectListItems(b.msgList, false, ref a, ref b); return; } try { foreach (AutomationElement lst in b.win.FindAllDescendants(b.cf.ByControlType(ControlType.List))) { if (LooksLikeSessionList(lst, ref b)) continue; CollectListItems(lst, false, ref a, ref b); if (a.lines.Count >= 720) break; } } catch { } }
+    private static void SweepLists(ref LineSink sink, ref ScanState state) { if (state.msgList != null) { CollectListItems(state.msgList, false, ref sink, ref state); return; } try { foreach (AutomationElement lst in state.win.FindAllDescendants(state.cf.ByControlType(ControlType.List))) { if (LooksLikeSessionList(lst, ref state)) continue; CollectListItems(lst, false, ref sink, ref state); if (sink.lines.Count >= 720) break; } } catch { } }
     /// <summary>
     /// This is passed by ref everywhere, so the saved cursor and the chosen list persist across
     /// helper calls. A copy would lose them.
@@ -229,7 +229,7 @@ internal sealed class AssistHost : IDisposable
       {
         // Inputs that UIA does not expose still get a bubble from the Win32 caret, as a 160x28
         // anchor placed at the caret.
-        if (TryCaretScreen(out var caret2))
+        if (TryCaretScreen(out var caret))
         {
           nint wh = GetForegroundWindow();
           if (wh != IntPtr.Zero)
@@ -237,7 +237,7 @@ internal sealed class AssistHost : IDisposable
             _lastHwnd = wh;
             // No UIA window is available on this path, so the app title is cleared.
             _lastApp = "";
-            _lastEditScreen = new Rectangle(caret2.X - 8, caret2.Y - 12, 160, 28);
+            _lastEditScreen = new Rectangle(caret.X - 8, caret.Y - 12, 160, 28);
             _missTicks = 0;
             UiBegin(() => { try { PlaceBubbleBeside(_lastEditScreen); } catch { } });
             return;
@@ -269,15 +269,15 @@ internal sealed class AssistHost : IDisposable
   /// 把气泡放在输入框右侧垂直居中。
   /// 必须在 UI 线程调用。
   /// </summary>
-  private void PlaceBubbleBeside(Rectangle screen)
+  private void PlaceBubbleBeside(Rectangle editRect)
   {
     // The screen is chosen from the top-left corner of the input. The 44 centres a bubble of about
     // that height, and when the bubble would cross the right edge it flips to the left of the
     // input.
-    var scr = Screen.FromPoint(new Point(screen.Left, screen.Top)).WorkingArea;
-    int x = screen.Right + 8;
-    int y = screen.Top + Math.Max(0, (screen.Height - 44) / 2);
-    if (x + 48 > scr.Right) x = Math.Max(scr.Left + 4, screen.Left - 52);
+    var scr = Screen.FromPoint(new Point(editRect.Left, editRect.Top)).WorkingArea;
+    int x = editRect.Right + 8;
+    int y = editRect.Top + Math.Max(0, (editRect.Height - 44) / 2);
+    if (x + 48 > scr.Right) x = Math.Max(scr.Left + 4, editRect.Left - 52);
     if (y < scr.Top) y = scr.Top + 4;
     if (y + 48 > scr.Bottom) y = scr.Bottom - 52;
     _bubble.ShowAt(x, y);
@@ -359,12 +359,12 @@ internal sealed class AssistHost : IDisposable
         catch { return true; }
       }
 
-      string cls = "", name = "", nm = "", loc = "";
+      string cls = "", name = "", autoId = "", loc = "";
       try { cls = el.ClassName ?? ""; } catch { }
       try { name = el.Name ?? ""; } catch { }
-      try { nm = el.AutomationId ?? ""; } catch { }
+      try { autoId = el.AutomationId ?? ""; } catch { }
       try { loc = el.Properties.LocalizedControlType.ValueOrDefault ?? ""; } catch { }
-      var joined = (cls + " " + name + " " + nm + " " + loc).ToLowerInvariant();
+      var joined = (cls + " " + name + " " + autoId + " " + loc).ToLowerInvariant();
 
       // A name match alone is not enough; the element must also be keyboard-focusable.
       if (joined.Contains("edit") || joined.Contains("richedit")
@@ -433,7 +433,7 @@ internal sealed class AssistHost : IDisposable
 
     try
     {
-      var page = await Task.Run(() =>
+      var scan = await Task.Run(() =>
       {
         string ctx = "", drf = "", src = "uia";
         string? shot = null;
@@ -467,10 +467,10 @@ internal sealed class AssistHost : IDisposable
         return (ctx, drf, shot, src);
       });
 
-      context = page.ctx;
-      draft = page.drf;
-      shotB64 = page.shot;
-      ctxSource = page.src;
+      context = scan.ctx;
+      draft = scan.drf;
+      shotB64 = scan.shot;
+      ctxSource = scan.src;
     }
     catch { /* ignore */ }
 
@@ -603,7 +603,7 @@ internal sealed class AssistHost : IDisposable
           var r = doc.RootElement;
           if (r.TryGetProperty("delta", out var del)) { sbDelta.Append(del.GetString()); continue; }
           if (r.TryGetProperty("content", out var cEl)) { sbDelta.Append(cEl.GetString()); continue; }
-          if (r.TryGetProperty("text", out var t2)) { sbDelta.Append(t2.GetString()); continue; }
+          if (r.TryGetProperty("text", out var tEl)) { sbDelta.Append(tEl.GetString()); continue; }
         }
         catch { }
       }
@@ -613,8 +613,8 @@ internal sealed class AssistHost : IDisposable
 
     try
     {
-      using var doc2 = JsonDocument.Parse(raw);
-      var r = doc2.RootElement;
+      using var doc = JsonDocument.Parse(raw);
+      var r = doc.RootElement;
       if (r.TryGetProperty("reply", out var rep)) return StripSendable(rep.GetString() ?? "");
       if (r.TryGetProperty("content", out var c)) return StripSendable(c.GetString() ?? "");
       if (r.TryGetProperty("text", out var t)) return StripSendable(t.GetString() ?? "");
@@ -701,11 +701,11 @@ internal sealed class AssistHost : IDisposable
           try
           {
             var sw = Stopwatch.StartNew();
-            long lastHadTimer = -999;
+            long lastSweepMs = -999;
             // The first scroll clicks to focus the list, so that later wheel events reach it.
             WheelScroll(vwRect, 8, true, focusClick: true, parkCursor: true, ref vars); // 拉到顶，确保读到最早的消息
             SweepLists(ref sink, ref vars);
-            lastHadTimer = sw.ElapsedMilliseconds;
+            lastSweepMs = sw.ElapsedMilliseconds;
             lastCount = lines.Count;
             // Each pass scrolls 12 notches up, but the list is only swept every 140 ms. The loop
             // ends at 3.8 s, at 720 lines, or after 6 sweeps in a row with no new lines once 600
@@ -714,9 +714,9 @@ internal sealed class AssistHost : IDisposable
             {
               WheelScroll(vwRect, 12, true, focusClick: false, parkCursor: true, ref vars);
               try { Thread.Sleep(4); } catch { }
-              if (sw.ElapsedMilliseconds - lastHadTimer >= 140)
+              if (sw.ElapsedMilliseconds - lastSweepMs >= 140)
               {
-                SweepLists(ref sink, ref vars); lastHadTimer = sw.ElapsedMilliseconds;
+                SweepLists(ref sink, ref vars); lastSweepMs = sw.ElapsedMilliseconds;
                 if (lines.Count <= lastCount) stagnant++; else stagnant = 0;
                 lastCount = lines.Count;
                 if (stagnant >= 6 && sw.ElapsedMilliseconds > 600) break;
