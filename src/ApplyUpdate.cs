@@ -82,9 +82,9 @@ internal static class ApplyUpdate
                 }
                 try
                 {
-                    using var proc2 = Process.GetProcessById(pid);
+                    using var proc = Process.GetProcessById(pid);
                     // Kills the whole process tree, then waits up to 8 seconds.
-                    if (!proc2.HasExited) { Log("kill stubborn pid " + pid); proc2.Kill(true); proc2.WaitForExit(8000); }
+                    if (!proc.HasExited) { Log("kill stubborn pid " + pid); proc.Kill(true); proc.WaitForExit(8000); }
                 }
                 catch { }
             }

@@ -102,9 +102,9 @@ internal sealed class BubbleBrowserForm : Form
         DoubleBuffered = true;
         KeyPreview = true;
 
-        var role = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CyreTra");
-        _assetDir = Path.Combine(role, "bubble-browser-assets");
-        _previewDir = Path.Combine(role, "bubble-preview");
+        var dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CyreTra");
+        _assetDir = Path.Combine(dataDir, "bubble-browser-assets");
+        _previewDir = Path.Combine(dataDir, "bubble-preview");
         Directory.CreateDirectory(_assetDir);
         Directory.CreateDirectory(_previewDir);
         WriteNewTabAsset();
@@ -654,9 +654,9 @@ internal sealed class BubbleBrowserForm : Form
     async Task EnsureEnv()
     {
         if (_env is not null) return;
-        var uda = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CyreTra", "bubble-browser-wv2");
-        Directory.CreateDirectory(uda);
-        _env = await CoreWebView2Environment.CreateAsync(null, uda);
+        var userDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CyreTra", "bubble-browser-wv2");
+        Directory.CreateDirectory(userDataDir);
+        _env = await CoreWebView2Environment.CreateAsync(null, userDataDir);
     }
 
     async Task InitWeb(BrowserTab tab, bool showNewTab, string? firstUrl = null)
@@ -1480,7 +1480,7 @@ document.querySelectorAll('[data-act]').forEach(function(b){
 
     protected override CreateParams CreateParams
     {
-        get { var cp = BubbleChrome.Tweaked(base.CreateParams); cp.Style |= 0x60000; return cp; }
+        get { var cp = BubbleChrome.WithDropShadow(base.CreateParams); cp.Style |= 0x60000; return cp; }
     }
 
     protected override void WndProc(ref Message m)

@@ -42,7 +42,7 @@ internal static class BubbleChrome
     }
 
     /// <summary>Adds the drop shadow (CS_DROPSHADOW) to the window class.</summary>
-    public static CreateParams Tweaked(CreateParams cp)
+    public static CreateParams WithDropShadow(CreateParams cp)
     {
         cp.ClassStyle |= 0x20000;
         return cp;

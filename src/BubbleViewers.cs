@@ -65,7 +65,7 @@ internal sealed class BubbleImageViewerForm : Form
         FormClosed += (_, _) => { try { _img?.Dispose(); } catch { } _img = null; };
     }
 
-    protected override CreateParams CreateParams => BubbleChrome.Tweaked(base.CreateParams);
+    protected override CreateParams CreateParams => BubbleChrome.WithDropShadow(base.CreateParams);
 
     private void OnWheel(object? sender, MouseEventArgs e)
     {
@@ -269,7 +269,7 @@ internal sealed class BubbleAppForm : Form
         Load += async (_, _) => await InitWeb();
     }
 
-    protected override CreateParams CreateParams => BubbleChrome.Tweaked(base.CreateParams);
+    protected override CreateParams CreateParams => BubbleChrome.WithDropShadow(base.CreateParams);
 
     private static Button MakeBtn(string t) => new() { Text = t, Height = 32, Width = 96 };
 

@@ -244,8 +244,8 @@ internal static class ComboLocal
             // Any failure reading the clipboard leaves clip empty instead of aborting the step.
             var r = DeviceHost.Execute("clipboard_get", JsonDocument.Parse("{}").RootElement);
             using var doc = JsonDocument.Parse(JsonSerializer.Serialize(r));
-            if (doc.RootElement.TryGetProperty("text", out var ct))
-                clip = ct.GetString() ?? "";
+            if (doc.RootElement.TryGetProperty("text", out var textEl))
+                clip = textEl.GetString() ?? "";
         }
         catch { }
 

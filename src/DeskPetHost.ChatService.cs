@@ -61,7 +61,7 @@ internal sealed partial class DeskPetHost : IDisposable
 			{
 				// Prefers the server's detail or error text, else the status, for example "HTTP
 				// 404".
-				throw new Exception(TrimErr(raw) ?? ("HTTP " + (int)resp.StatusCode));
+				throw new Exception(ErrorDetail(raw) ?? ("HTTP " + (int)resp.StatusCode));
 			}
 			return raw;
 		}
@@ -296,18 +296,18 @@ internal sealed partial class DeskPetHost : IDisposable
 		/// Returns null for non-JSON, a non-object root or a non-string value, since each of these
 		/// throws and is caught.
 		/// </summary>
-		private static string TrimErr(string raw)
+		private static string ErrorDetail(string raw)
 		{
 			try
 			{
-				using JsonDocument jsonDocument = JsonDocument.Parse(raw);
-				if (jsonDocument.RootElement.TryGetProperty("detail", out var value))
+				using JsonDocument doc = JsonDocument.Parse(raw);
+				if (doc.RootElement.TryGetProperty("detail", out var detail))
 				{
-					return value.GetString();
+					return detail.GetString();
 				}
-				if (jsonDocument.RootElement.TryGetProperty("error", out var value2))
+				if (doc.RootElement.TryGetProperty("error", out var error))
 				{
-					return value2.GetString();
+					return error.GetString();
 				}
 			}
 			catch

@@ -259,7 +259,7 @@ internal sealed partial class DeskPetHost : IDisposable
             if (!resp.IsSuccessStatusCode)
             {
                 var raw = await resp.Content.ReadAsStringAsync();
-                throw new Exception(TrimErr(raw) ?? ("HTTP " + (int)resp.StatusCode));
+                throw new Exception(ErrorDetail(raw) ?? ("HTTP " + (int)resp.StatusCode));
             }
 
             var run = new SseRun();
@@ -287,7 +287,7 @@ internal sealed partial class DeskPetHost : IDisposable
                         ChatId = r.TryGetProperty("chat_id", out var c) && c.ValueKind == JsonValueKind.String ? c.GetString() ?? "" : "",
                     };
                     // Error events carry their text in "detail" (or "error").
-                    if (ev.Kind == "error") ev.Text = TrimErr(payload) ?? "";
+                    if (ev.Kind == "error") ev.Text = ErrorDetail(payload) ?? "";
                 }
                 catch { continue; }
                 run.Events.Add(ev);
@@ -365,7 +365,7 @@ internal sealed partial class DeskPetHost : IDisposable
                 using var resp = await http.PostAsync(root + "/api/upload", form);
                 var raw = await resp.Content.ReadAsStringAsync();
                 if (!resp.IsSuccessStatusCode)
-                    throw new Exception(TrimErr(raw) ?? ("HTTP " + (int)resp.StatusCode));
+                    throw new Exception(ErrorDetail(raw) ?? ("HTTP " + (int)resp.StatusCode));
 
                 using var doc = JsonDocument.Parse(raw);
                 var r = doc.RootElement;

@@ -303,5 +303,5 @@ internal sealed class OpenWaySettingsForm : Form
         }
     }
 
-    protected override CreateParams CreateParams => BubbleChrome.Tweaked(base.CreateParams);
+    protected override CreateParams CreateParams => BubbleChrome.WithDropShadow(base.CreateParams);
 }
