@@ -48,8 +48,8 @@ internal sealed partial class DeskPetHost : IDisposable
                 var anim = edge == "top" ? "fly" : edge == "bottom" ? "fall" : "slide";
                 // Only these four edge names and three animation names ever reach the script
                 // string; anything else falls back to "right" and "slide".
-                var e = edge is "left" or "right" or "top" or "bottom" ? edge! : "right";
-                anim = anim is "fly" or "fall" or "slide" ? anim! : "slide";
+                var e = edge is "left" or "right" or "top" or "bottom" ? edge : "right";
+                anim = anim is "fly" or "fall" or "slide" ? anim : "slide";
                 _web.CoreWebView2.ExecuteScriptAsync(
                     "try{window.__POPO_DESK_EDGE__='" + e + "';" +
                     "window.__popoSnapAnim&&window.__popoSnapAnim('" + e + "','" + anim + "');" +
