@@ -65,8 +65,9 @@ internal sealed class AssistHost : IDisposable
     private static bool LooksLikeSessionList(AutomationElement? list, ref ScanState state) { int junk = 0, n = 0; try { foreach (var kid in list.FindAllChildren(state.cf.ByControlType(ControlType.ListItem))) { n++; string nm = (kid.Name ?? "").Trim(); if (nm.Contains("[") && nm.Contains("条]")) junk++; else if (nm.Contains("消息免打扰")) junk++; else if (System.Text.RegularExpressions.Regex.IsMatch(nm, "\\d{11}")) junk++; if (n >= 12) break; } } catch { } return n >= 4 && junk * 2 >= n; }
     /// <summary>
     /// A list whose name contains the message keyword wins outright, and session lists lose
-    /// outright. Otherwise the score is area/1000, plus 50000 when the list ends above the edit
-    /// box, plus 20 per px of horizontal overlap, minus 5 per px of centre offset. Example:
+    /// outright, and a list under 80 px a side scores -1000. Otherwise the score is area/1000, plus
+    /// 50000 when the list ends above the edit box, plus 20 per px of horizontal overlap, minus
+    /// 80000 when it ends more than 30 px left of the box, minus 5 per px of centre offset. Example:
     /// 600x800, 500 px overlap, 20 px offset gives 480 + 50000 + 10000 - 100 = 60380.
     /// </summary>
     private static double ScoreMessageList(AutomationElement? list, ref ScanState state) { try { var nm = (list.Name ?? "").Trim(); if (nm == "消息" || nm.Contains("消息")) return 1e6; if (LooksLikeSessionList(list, ref state)) return -1e6; Rectangle r = ToFormsRect(list.BoundingRectangle); if (r.Width < 80 || r.Height < 80) return -1000; double s = r.Width * r.Height / 1000.0; if (!state.editRect.IsEmpty) { if (r.Bottom <= state.editRect.Top + 40) s += 50000; int ov = Math.Max(0, Math.Min(r.Right, state.editRect.Right) - Math.Max(r.Left, state.editRect.Left)); s += ov * 20.0; if (r.Right < state.editRect.Left - 30) s -= 80000; int dx = Math.Abs((r.Left + r.Right) / 2 - (state.editRect.Left + state.editRect.Right) / 2); s -= dx * 5.0; } return s; } catch { return -1; } }

@@ -10,9 +10,9 @@ internal sealed class BrowserTab
   /// First 8 hex characters of a new GUID.
   /// </summary>
   public string Id { get; } = Guid.NewGuid().ToString("n")[..8];
-  public string Kind { get; set; } = "web"; // web | term
+  public string Kind { get; set; } = "web"; // web | new | image | office | term
   /// <summary>
-  /// Declared with null!, so it must be assigned before first use.
+  /// Null for a terminal tab.
   /// </summary>
   public WebView2 Web { get; set; } = null!;
   public string Title { get; set; } = "新标签页";

@@ -76,7 +76,7 @@ internal sealed class BubbleImageViewerForm : Form
     private void SetZoom(float z)
     {
         // The clamp runs before the image check, so keys or wheel used while loading still change
-        // the zoom kept for later.
+        // the zoom, until the loaded image sets it back to 1.
         _zoom = Math.Clamp(z, 0.2f, 6f);
         if (_img == null) return;
         _pic.SizeMode = PictureBoxSizeMode.Zoom;

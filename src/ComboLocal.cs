@@ -71,8 +71,9 @@ internal static class ComboLocal
                 /* 气泡不可用时静默 */
             }
 
-            // Exit codes: 0 means every step reported ok, 2 means it ran with a failing or
-            // unreadable step, 3 means an exception such as unparsable snapshot JSON.
+            // Exit codes: 0 means every step reported ok, 2 means a bad id, a missing or empty
+            // snapshot, or a failing or unreadable step, 3 means an exception such as unparsable
+            // snapshot JSON.
             return ok ? 0 : 2;
         }
         catch (Exception ex)

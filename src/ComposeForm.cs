@@ -55,7 +55,7 @@ internal sealed class ComposeForm : Form
     AutoScaleMode = AutoScaleMode.Dpi;
     Load += (_, _) => ApplyRoundRegion(20);
     Resize += (_, _) => ApplyRoundRegion(20);
-    // A user close (title-bar button, Alt+F4) is cancelled and handled like the cancel button. The
+    // A user close (Alt+F4, or from the taskbar) is cancelled and handled like the cancel button. The
     // form is only hidden and stays reusable, and any pending wait resolves false.
     FormClosing += (_, e) =>
     {

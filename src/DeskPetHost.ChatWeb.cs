@@ -377,7 +377,7 @@ internal sealed partial class DeskPetHost : IDisposable
         }
 
         /// <summary>
-        /// After <c>buildHtml()</c>: adjust the answer styles and embed <c>popo-math.js</c> /
+        /// After <c>BuildHtml()</c>: adjust the answer styles and embed <c>popo-math.js</c> /
         /// <c>popo-sidechat-render.js</c> before the page's main script.
         /// </summary>
         private static string FinalizeSidechatHtml(string html)

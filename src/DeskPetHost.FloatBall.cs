@@ -674,7 +674,7 @@ internal sealed partial class DeskPetHost : IDisposable
             try
             {
                 float scale = 1f;
-                // Scale is never below 1. At 144 DPI the client area is 600×640 × 1.5 = 600×960,
+                // Scale is never below 1. At 144 DPI the client area is 400×640 × 1.5 = 600×960,
                 // and at 96 DPI or below it is 400×640.
                 try { if (DeviceDpi > 0) scale = DeviceDpi / 96f; } catch { }
                 if (scale < 1f) scale = 1f;

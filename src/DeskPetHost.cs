@@ -54,7 +54,7 @@ internal sealed partial class DeskPetHost : IDisposable
             owner.BeginInvoke(new Action(() => { EnsureBall(); try { _ball!.ShowTopMostNoActivate(); } catch { } }));
     }
 
-    /// <summary>用线上或仓库地址加载泡泡宠物（如 http://localhost:8000/pet）</summary>
+    /// <summary>记下线上或仓库的泡泡宠物地址（如 http://localhost:8000/pet）；开启悬浮球时显示悬浮球。</summary>
     public void ShowUrl(string url, string? edge = null)
     {
         _url = (url ?? "").Trim();
@@ -68,7 +68,7 @@ internal sealed partial class DeskPetHost : IDisposable
             owner.BeginInvoke(new Action(() => { EnsureBall(); try { _ball!.ShowTopMostNoActivate(); } catch { } }));
     }
 
-    /// <summary>打开本机内置宠物界面。</summary>
+    /// <summary>备好本机内置宠物资源并记下其地址；开启悬浮球时贴边显示悬浮球。</summary>
     public void ShowLocalDeskPet(string? edge = null, string? apiRoot = null)
     {
         var dir = EnsureLocalPetAssets();
@@ -270,9 +270,7 @@ internal sealed partial class DeskPetHost : IDisposable
             try
             {
                 string? src = null;
-                // Candidates are tried in order and the first existing file wins. If ProcessPath
-                // is null, the third candidate becomes the relative path "pets\name" under the
-                // current directory.
+                // Candidates are tried in order and the first existing file wins.
                 foreach (var cand in new[]
                 {
                     Path.Combine(AppContext.BaseDirectory, "pets", name),
@@ -657,7 +655,7 @@ showTip();
             // When there is no primary screen, a 1200x800 area at the origin is assumed.
             var wa = Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1200, 800);
             // Any value other than left, top or bottom lands on the right branch, but the
-            // lowercased value itself is what gets stored and sent to the page.
+            // lowercased value itself is what gets stored; the page is sent "right" for it.
             edge = (string.IsNullOrWhiteSpace(edge) ? "right" : edge).ToLowerInvariant();
             _lastEdge = edge;
             Point dest;
