@@ -1,5 +1,3 @@
-using Microsoft.Web.WebView2.WinForms;
-
 namespace CyreTra.Tests;
 
 public class BrowserAskTests : IDisposable

@@ -1,7 +1,5 @@
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using Microsoft.Web.WebView2.WinForms;
 
