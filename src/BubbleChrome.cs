@@ -48,6 +48,15 @@ internal static class BubbleChrome
         return cp;
     }
 
+    /// <summary>A top-most tool window (off Alt+Tab) that never takes focus when shown or clicked.</summary>
+    public static CreateParams AsNoActivateTool(CreateParams cp)
+    {
+        cp.ExStyle |= 0x00000008; // WS_EX_TOPMOST
+        cp.ExStyle |= 0x00000080; // WS_EX_TOOLWINDOW
+        cp.ExStyle |= 0x08000000; // WS_EX_NOACTIVATE
+        return cp;
+    }
+
     /// <summary>Turns a client hit (HTCLIENT) within 8 px of an edge into the matching resize code.</summary>
     public static void AdjustHitTest(Form f, ref Message m)
     {

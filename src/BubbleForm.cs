@@ -41,17 +41,7 @@ internal sealed class BubbleForm : Form
     /// </summary>
     protected override bool ShowWithoutActivation => true;
 
-    protected override CreateParams CreateParams
-    {
-        get
-        {
-            var cp = base.CreateParams;
-            cp.ExStyle |= 0x00000008; // WS_EX_TOPMOST
-            cp.ExStyle |= 0x00000080; // WS_EX_TOOLWINDOW
-            cp.ExStyle |= 0x08000000; // WS_EX_NOACTIVATE
-            return cp;
-        }
-    }
+    protected override CreateParams CreateParams => BubbleChrome.AsNoActivateTool(base.CreateParams);
 
     /// <summary>把泡泡移到屏幕坐标 (x, y) 并显示。</summary>
     public void ShowAt(int x, int y)

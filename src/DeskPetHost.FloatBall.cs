@@ -525,17 +525,7 @@ internal sealed partial class DeskPetHost : IDisposable
         /// </summary>
         protected override bool ShowWithoutActivation => true;
 
-        protected override CreateParams CreateParams
-        {
-            get
-            {
-                var cp = base.CreateParams;
-                cp.ExStyle |= 0x00000008; // WS_EX_TOPMOST
-                cp.ExStyle |= 0x00000080; // WS_EX_TOOLWINDOW
-                cp.ExStyle |= 0x08000000; // WS_EX_NOACTIVATE
-                return cp;
-            }
-        }
+        protected override CreateParams CreateParams => BubbleChrome.AsNoActivateTool(base.CreateParams);
 
         protected override void Dispose(bool disposing)
         {
